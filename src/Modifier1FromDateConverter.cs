@@ -31,8 +31,8 @@ namespace FTM.Data.DB.SQLite
             if (!String.IsNullOrEmpty(sourceString))
             {
                 // The modifier is read only when the string decodes to a date with a year;
-                // yearless dates also give 0.
-                if (DateExtensions.DecodeDate(sourceString).Year.HasValue)
+                // text that is no date and yearless dates give 0.
+                if (DateExtensions.DecodeDate(sourceString)?.Year.HasValue == true)
                     result = sourceString.GetDateModifier1();
                 else
                     result = 0;

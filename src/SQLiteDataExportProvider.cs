@@ -38,7 +38,6 @@ namespace FTM.Data.DB.SQLite
                                                     Password = NextDbUtil.GetB(7),
                                                     DateTimeFormat = SQLiteDateFormats.UnixEpoch,
                                                     SyncMode = SynchronizationModes.Off,
-                                                    CollateSettings = Shared.Utils.GetCollateSettingsForConnectionString(),
                                                 };
 
 

@@ -177,7 +177,6 @@ namespace FTM.Data.DB.SQLite
                             Pooling = false,
                             JournalMode = SQLiteJournalModeEnum.Memory,
                             Password = password,
-                            CollateSettings = Utils.GetCollateSettingsForConnectionString()
                         };
             return new SQLiteConnection(connectionString.ConnectionString);
 

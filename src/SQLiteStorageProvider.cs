@@ -59,7 +59,6 @@ namespace FTM.Data.DB.SQLite
                         Password = NextDbUtil.GetB(6),
                         DateTimeKind = DateTimeKind.Utc,
                         DateTimeFormat = SQLiteDateFormats.UnixEpoch,
-                        CollateSettings = Utils.GetCollateSettingsForConnectionString()
                     };
             return new SQLiteConnection(connectionString.ConnectionString);
         }

@@ -83,7 +83,7 @@ namespace FTM.Data.DB.SQLite
                 SQLiteException sqlex = ex.InnerException as SQLiteException;
                 if (null != sqlex)
                 {
-                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADatabase)
+                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADb)
                         throw new FileFormatException(Resources.DBErrorInvalidFileFormat, ex);
 
                     throw new FtmDbException(Resources.DBErrorUnknown, sqlex);
@@ -127,7 +127,7 @@ namespace FTM.Data.DB.SQLite
                 SQLiteException sqlex = ex.InnerException as SQLiteException;
                 if (null != sqlex)
                 {
-                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADatabase)
+                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADb)
                         throw new FileFormatException(Resources.DBErrorInvalidFileFormat, ex);
 
                     throw new FtmDbException(Resources.DBErrorUnknown, sqlex);
@@ -195,7 +195,7 @@ namespace FTM.Data.DB.SQLite
                 SQLiteException sqlex = ex.InnerException as SQLiteException;
                 if (null != sqlex)
                 {
-                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADatabase)
+                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADb)
                         throw new FileFormatException(Resources.DBErrorInvalidFileFormat, ex);
 
                     // CantOpen is reported as DirectoryNotFoundException.
@@ -584,7 +584,7 @@ namespace FTM.Data.DB.SQLite
                 SQLiteException sqlex = ex.InnerException as SQLiteException;
                 if (null != sqlex)
                 {
-                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADatabase)
+                    if (sqlex.ErrorCode == (int)SQLiteErrorCode.NotADb)
                         throw new FileFormatException(Resources.DBErrorInvalidFileFormat, ex);
 
                     if (sqlex.ErrorCode == (int)SQLiteErrorCode.CantOpen)

@@ -1,0 +1,7 @@
+namespace FTM.Data.CommandDescription
+{
+    public interface IFtmHistoryCommandDescBuilderFactory
+    {
+        IFtmHistoryCommandDescBuilder CreateBuilderForManager<T>();
+    }
+}

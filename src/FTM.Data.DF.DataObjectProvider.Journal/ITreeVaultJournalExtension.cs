@@ -1,0 +1,7 @@
+namespace FTM.Data.DF.DataObjectProvider.Journal
+{
+    public interface ITreeVaultJournalExtension
+    {
+        void SetInitialMergedToTreeVaultForkId(string forkId);
+    }
+}

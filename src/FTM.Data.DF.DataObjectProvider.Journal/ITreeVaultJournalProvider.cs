@@ -1,0 +1,6 @@
+namespace FTM.Data.DF.DataObjectProvider.Journal
+{
+    public interface ITreeVaultJournalProvider : IJournalProvider, ITreeVaultJournalExtension
+    {
+    }
+}

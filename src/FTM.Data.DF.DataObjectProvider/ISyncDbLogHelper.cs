@@ -1,0 +1,7 @@
+namespace FTM.Data.DF.DataObjectProvider
+{
+    public interface ISyncDbLogHelper
+    {
+        void CopySyncDbTo(string filename);
+    }
+}

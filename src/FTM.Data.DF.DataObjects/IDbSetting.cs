@@ -1,0 +1,7 @@
+namespace FTM.Data.DF.DataObjects
+{
+    public interface IDbSetting
+    {
+        string Value { get; }
+    }
+}

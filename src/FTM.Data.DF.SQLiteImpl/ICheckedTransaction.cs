@@ -1,0 +1,7 @@
+namespace FTM.Data.DF.SQLiteImpl
+{
+    public interface ICheckedTransaction
+    {
+        void EnableCheckForeignKeysBeforeCommit(bool enable, int? tableId);
+    }
+}

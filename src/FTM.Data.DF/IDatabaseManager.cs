@@ -1,0 +1,6 @@
+namespace FTM.Data.DF
+{
+    public interface IDatabaseManager
+    {
+    }
+}

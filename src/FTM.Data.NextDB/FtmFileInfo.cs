@@ -1,0 +1,6 @@
+namespace FTM.Data.NextDB
+{
+    public class FtmFileInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace FTM.Data.NextDB
+{
+    public interface IDbDataObjectMetaData
+    {
+        DbTable Table { get; }
+    }
+}

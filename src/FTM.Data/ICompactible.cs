@@ -1,0 +1,8 @@
+namespace FTM.Data
+{
+    public interface ICompactible
+    {
+        bool CompactLite();
+        bool Compact();
+    }
+}

@@ -1,0 +1,4 @@
+// Only imported by the back end's files; it holds no type here.
+namespace FTM.Shared.Threading
+{
+}
