@@ -157,7 +157,7 @@ namespace FTM.Data.DB.SQLite
 				{
 				try
 					{
-					AnalyzeImplementation();
+					total = AnalyzeImplementation();
 					}
 				catch (DataIsNotAvailableException err) when (err.InnerException != null)
 					{
@@ -172,7 +172,7 @@ namespace FTM.Data.DB.SQLite
 					{
           if (NextDbUtil.FixFile(_fileName, NextDbUtil.GetB(7)))
 						{
-						AnalyzeImplementation();
+						total = AnalyzeImplementation();
 						}
 					}
 				else

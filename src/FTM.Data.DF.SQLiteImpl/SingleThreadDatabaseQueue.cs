@@ -5,28 +5,37 @@ using System.Threading.Tasks;
 namespace FTM.Data.DF.SQLiteImpl
 {
     /// <summary>
-    /// A queue over a connection that it doesn't own; actions run on the caller's thread.
+    /// A queue over a connection; actions run at once on the caller's thread. The connection is
+    /// closed on Dispose only when the queue owns it.
     /// </summary>
     public class SingleThreadDatabaseQueue : IDatabaseQueue, IDisposable
     {
+        private readonly SQLiteConnection _connection;
+        private readonly bool _ownsConnection;
+
         public SingleThreadDatabaseQueue(SQLiteConnection connection, bool ownsConnection)
         {
-            throw new NotImplementedException("issue 8: Repairing a tree");
+            _connection = connection;
+            _ownsConnection = ownsConnection;
         }
 
         public void ExecuteSync(Action<SQLiteConnection> action)
         {
-            throw new NotImplementedException("issue 8: Repairing a tree");
+            action(_connection);
         }
 
         public Task ExecuteAsync(Action<SQLiteConnection> action)
         {
-            throw new NotImplementedException("issue 8: Repairing a tree");
+            action(_connection);
+            return Task.CompletedTask;
         }
 
         public void Dispose()
         {
-            throw new NotImplementedException("issue 8: Repairing a tree");
+            if (_ownsConnection)
+            {
+                _connection.Dispose();
+            }
         }
     }
 }

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
 using FTM.Data.NextDB.Objects;
 
 namespace FTM.Data.NextDB
@@ -50,11 +54,123 @@ namespace FTM.Data.NextDB
         }
 
         /// <summary>
-        /// Rebuilds a damaged file where SQLite can; true when it is sound after.
+        /// Rebuilds a damaged file where SQLite can; true when it is sound after. The schema and the
+        /// rows that can still be read go into a new file, which is then copied over the damaged one
+        /// in place, so that connections open on it see the rebuilt tree.
         /// </summary>
         public static bool FixFile(string fileName, string password)
         {
-            throw new NotImplementedException("issue 8: Repairing a tree");
+            var rebuilt = fileName + ".rebuilt";
+            File.Delete(rebuilt);
+            try
+            {
+                using (var damaged = OpenFile(fileName, password))
+                using (var target = OpenFile(rebuilt, password))
+                {
+                    foreach (var pragma in new[] { "page_size", "user_version" })
+                    {
+                        Execute(target, "PRAGMA " + pragma + " = " + Convert.ToInt64(Execute(damaged, "PRAGMA " + pragma)));
+                    }
+                    var schema = new List<(string type, string name, string sql)>();
+                    using (var cmd = new SQLiteCommand("SELECT type, name, sql FROM sqlite_master WHERE sql IS NOT NULL ORDER BY type <> 'table'", damaged))
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            schema.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2)));
+                        }
+                    }
+                    foreach (var item in schema)
+                    {
+                        if (!item.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase))
+                        {
+                            Execute(target, item.sql);
+                        }
+                        if (item.type == "table" && (item.name == "sqlite_sequence" || !item.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)))
+                        {
+                            CopyReadableRows(damaged, target, item.name);
+                        }
+                    }
+                    target.BackupDatabase(damaged, "main", "main", -1, null, 0);
+                }
+                using (var check = OpenFile(fileName, password))
+                {
+                    return "ok".Equals(Execute(check, "PRAGMA quick_check"));
+                }
+            }
+            catch (SQLiteException)
+            {
+                return false;
+            }
+            finally
+            {
+                File.Delete(rebuilt);
+            }
+        }
+
+        private static SQLiteConnection OpenFile(string fileName, string password)
+        {
+            var builder = new SQLiteConnectionStringBuilder { DataSource = fileName };
+            if (password != null)
+            {
+                builder.Password = password;
+            }
+            return new SQLiteConnection(builder.ConnectionString).OpenAndReturn();
+        }
+
+        private static object Execute(SQLiteConnection connection, string sql)
+        {
+            using (var cmd = new SQLiteCommand(sql, connection))
+            {
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// Copies a table's rows up to the first one that can't be read. Each column is read as
+        /// "+column", an expression, so that its value comes as stored, with no conversion by the
+        /// column's declared type.
+        /// </summary>
+        private static void CopyReadableRows(SQLiteConnection source, SQLiteConnection target, string table)
+        {
+            var columns = new List<string>();
+            using (var cmd = new SQLiteCommand("PRAGMA table_info(\"" + table + "\")", source))
+            using (var reader = cmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    columns.Add("\"" + reader.GetString(1) + "\"");
+                }
+            }
+            using (var transaction = target.BeginTransaction())
+            using (var select = new SQLiteCommand("SELECT +" + string.Join(", +", columns) + " FROM \"" + table + "\"", source))
+            using (var insert = new SQLiteCommand("INSERT INTO \"" + table + "\" (" + string.Join(", ", columns) + ") VALUES (" +
+                string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")", target))
+            {
+                for (int i = 0; i < columns.Count; i++)
+                {
+                    insert.Parameters.Add(new SQLiteParameter("@p" + i));
+                }
+                try
+                {
+                    using (var reader = select.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            for (int i = 0; i < columns.Count; i++)
+                            {
+                                insert.Parameters[i].Value = reader.GetValue(i);
+                            }
+                            insert.ExecuteNonQuery();
+                        }
+                    }
+                }
+                catch (SQLiteException)
+                {
+                    // The rest of the table can't be read.
+                }
+                transaction.Commit();
+            }
         }
     }
 }
