@@ -72,7 +72,7 @@ namespace FTM.Data.NextDB
                         Execute(target, "PRAGMA " + pragma + " = " + Convert.ToInt64(Execute(damaged, "PRAGMA " + pragma)));
                     }
                     var schema = new List<(string type, string name, string sql)>();
-                    using (var cmd = new SQLiteCommand("SELECT type, name, sql FROM sqlite_master WHERE sql IS NOT NULL ORDER BY type <> 'table'", damaged))
+                    using (var cmd = new SQLiteCommand("SELECT type, name, sql FROM sqlite_master WHERE sql IS NOT NULL", damaged))
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -80,17 +80,17 @@ namespace FTM.Data.NextDB
                             schema.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2)));
                         }
                     }
-                    foreach (var item in schema)
+                    // Rows go in before the indexes and triggers, with no foreign key at work.
+                    Execute(target, "PRAGMA foreign_keys = OFF");
+                    var tables = schema.Where(o => o.type == "table" && !o.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)).ToList();
+                    tables.ForEach(o => Execute(target, o.sql));
+                    tables.ForEach(o => CopyReadableRows(damaged, target, o.name));
+                    if (schema.Any(o => o.name == "sqlite_sequence"))
                     {
-                        if (!item.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase))
-                        {
-                            Execute(target, item.sql);
-                        }
-                        if (item.type == "table" && (item.name == "sqlite_sequence" || !item.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)))
-                        {
-                            CopyReadableRows(damaged, target, item.name);
-                        }
+                        Execute(target, "DELETE FROM sqlite_sequence");
+                        CopyReadableRows(damaged, target, "sqlite_sequence");
                     }
+                    schema.Where(o => o.type != "table").ToList().ForEach(o => Execute(target, o.sql));
                     target.BackupDatabase(damaged, "main", "main", -1, null, 0);
                 }
                 using (var check = OpenFile(fileName, password))
