@@ -23,7 +23,7 @@ INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, PlaceID, Preferred, Date,
   (8, 10, 1, 4, NULL, 1, NULL, NULL), (9, 11, 1, 4, NULL, 1, NULL, NULL), (0, 2, 5, 48, NULL, 1, NULL, 'F'),
   (10, 2, 5, 77, NULL, 1, NULL, NULL), (11, 2, 5, 2, 55, 1, NULL, NULL),
   (12, 4, 5, 1, NULL, 1, NULL, 'Cy /Lee/'), (13, 5, 5, 1, NULL, 1, NULL, 'Di /Lee/');
-UPDATE Person SET NameFactID = 12 WHERE ID = 4;
+UPDATE Person SET NameFactID = 3 WHERE ID = 4;
 UPDATE Person SET NameFactID = 13, SexFactID = 86, BirthPlaceID = 85, DeathPlaceID = 84, MarriagePlaceID = 83, DeathFactID = 87,
   MarriageFactID = 82, PreferredRelID = 81, PreferredMediaFileID = 80 WHERE ID = 5;
 INSERT INTO Relationship (ID, Person1ID, Person2ID) VALUES (10, 2, 3), (11, 3, 2), (12, 97, 96);
@@ -60,10 +60,10 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
         private SQLiteConnection CreateTree(string damage)
         {
             var file = Path.Combine(_folder, _connections.Count + ".ftm");
-            var connection = new SQLiteConnection("Data Source=" + file + ";DateTimeFormat=UnixEpoch;DateTimeKind=Utc;Foreign Keys=True").OpenAndReturn();
+            var connection = new SQLiteConnection("Data Source=" + file + ";DateTimeFormat=UnixEpoch;DateTimeKind=Utc;Foreign Keys=False").OpenAndReturn();
             _connections.Add(connection);
             Query(connection, Resources.SQLite + Resources.SQLite_Index + Resources.SQLite_Seed);
-            Query(connection, "PRAGMA foreign_keys = OFF;" + damage + "PRAGMA foreign_keys = ON;");
+            Query(connection, damage);
             return connection;
         }
 
@@ -111,8 +111,8 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
             // of a missing type are gone; the fact with ID 0 moved to the end.
             Assert.Equal("4,5,6,7,8,9,11,12,13,14", Query(tree, "SELECT group_concat(ID) FROM (SELECT ID FROM Fact WHERE ID < 15 ORDER BY ID)"));
             Assert.Equal("14,F", Query(tree, "SELECT SexFactID, Sex FROM Person WHERE ID = 2"));
-            Assert.Equal("Ann /Lee/,Ann,Lee,Ann Lee,Lee, Ann;Bob /Ray/ Jr,Bob,Ray,Bob Ray Jr,Ray, Bob Jr",
-                Query(tree, "SELECT f.Text, GivenName, FamilyName, FullName, FullNameReversed FROM Person p JOIN Fact f ON f.ID = p.NameFactID WHERE p.ID IN (2, 3) ORDER BY p.ID"));
+            Assert.Equal("Ann /Lee/,Ann,Lee,Ann Lee,Lee, Ann;Bob /Ray/ Jr,Bob,Ray,Bob Ray Jr,Ray, Bob Jr;Cy /Lee/,Cy,Lee,Cy Lee,Lee, Cy",
+                Query(tree, "SELECT f.Text, GivenName, FamilyName, FullName, FullNameReversed FROM Person p JOIN Fact f ON f.ID = p.NameFactID WHERE p.ID IN (2, 3, 4) ORDER BY p.ID"));
             Assert.Equal("5,1900,Paris,6,1950,Rome,7,1925", Query(tree, "SELECT BirthFactID, BirthDate, BirthPlace, DeathFactID, DeathDate, DeathPlace, MarriageFactID, MarriageDate FROM Person WHERE ID = 3"));
             Assert.Equal("", Query(tree, "SELECT ID FROM Person WHERE NameFactID IS NULL"));
             // The duplicate relationship is merged into the first, with its child, fact, media
