@@ -121,11 +121,15 @@ namespace FTM.Data.DB.SQLite
             // Opening a connection to a missing path makes SQLite create the encrypted file.
             _connection = CreateConnection(FileName, !importing);
             OpenConnection(_connection);
+            return CreateTree(_connection, createIndexes, seedData);
+        }
 
-            SQLiteTransaction tran = _connection.BeginTransaction();
+        internal static Boolean CreateTree(SQLiteConnection connection, Boolean createIndexes, Boolean seedData)
+        {
+            SQLiteTransaction tran = connection.BeginTransaction();
             try
             {
-                using (SQLiteCommand command = _connection.CreateCommand())
+                using (SQLiteCommand command = connection.CreateCommand())
                 {
                     // Set first so the file carries its format version before the schema scripts
                     // run.
@@ -147,7 +151,7 @@ namespace FTM.Data.DB.SQLite
                         command.ExecuteNonQuery();
 
                         //DF-1367: Initialize fixed system tag values
-                        InitializeTags();
+                        InitializeTags(connection);
 
                         command.CommandText = "INSERT INTO Setting (ID, Name, StringValue) VALUES (@id, @name, @val)";
                         // One parameter set is reused, and each setting overwrites all three
@@ -208,7 +212,7 @@ namespace FTM.Data.DB.SQLite
         /// the person table; the rest are media file tags with localized names. Rows with these IDs
         /// must not already exist in Tag.
         /// </summary>
-        private void InitializeTags()
+        internal static void InitializeTags(SQLiteConnection connection)
         {
             var tags = new[]{
                 new Tuple<int, int, string, bool>(1, NextDbPersonMetaData.Table.LinkTableID,"SYS_BOOKMARK",true),
@@ -223,7 +227,7 @@ namespace FTM.Data.DB.SQLite
                 new Tuple<int, int, string, bool>(10, NextDbMediaFileMetaData.Table.LinkTableID, GlobalStrings.Stories, false),
                 new Tuple<int, int, string, bool>(11, NextDbMediaFileMetaData.Table.LinkTableID, GlobalStrings.AlbumWALKTalkies, false)
             };
-            using (SQLiteCommand command = _connection.CreateCommand())
+            using (SQLiteCommand command = connection.CreateCommand())
             {
                 command.CommandText = "INSERT INTO Tag (ID, Name, IsSystem, TableID) VALUES (@id, @name, @issystem, @tableid)";
                 command.Parameters.Add("@id", DbType.Int32);
@@ -376,7 +380,12 @@ namespace FTM.Data.DB.SQLite
         /// </summary>
         void IFtmFileDatabase.CleanDatabase()
         {
-            using (SQLiteCommand cmd = _connection.CreateCommand())
+            CleanDatabase(_connection);
+        }
+
+        internal static void CleanDatabase(SQLiteConnection connection)
+        {
+            using (SQLiteCommand cmd = connection.CreateCommand())
             {
                 foreach (IDbDataObjectMetaData md in NextDbUtil.DataObjects)
                 {
@@ -391,7 +400,7 @@ namespace FTM.Data.DB.SQLite
                 cmd.ExecuteNonQuery();
 
             }
-            InitializeTags();
+            InitializeTags(connection);
         }
 
         void IFtmFileDatabase.IndexTables()
