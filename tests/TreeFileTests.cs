@@ -8,32 +8,8 @@ using Xunit;
 
 namespace FTM.Data.DB.SQLite.Tests
 {
-    public class TreeFileTests : IDisposable
+    public class TreeFileTests : TreeTestBase
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "TreeFileTests" + Guid.NewGuid().ToString("N"));
-        private readonly SQLiteProviderFactory _factory = new SQLiteProviderFactory();
-
-        public TreeFileTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            foreach (var file in Directory.GetFiles(_dir))
-            {
-                File.SetAttributes(file, FileAttributes.Normal);
-            }
-            Directory.Delete(_dir, true);
-        }
-
-        internal static object Scalar(IFtmFileDatabase storage, string sql)
-        {
-            object result = null;
-            ((ISQLiteStorageProviderNext)storage).ExecuteAction(connection => result = SqlFunctionTests.Scalar(connection, sql));
-            return result;
-        }
-
         [Fact]
         public void TreeIsCreatedReopenedWithItsProjectIdAndLockedWhileOpen()
         {
@@ -95,8 +71,7 @@ namespace FTM.Data.DB.SQLite.Tests
         [Fact]
         public void CleanDatabaseKeepsFixedTagsFactTypesAndSettings()
         {
-            var storage = _factory.CreateStorageProvider(Path.Combine(_dir, "tree.ftm"));
-            storage.Create();
+            var storage = CreateTree("tree.ftm");
             var projectId = storage.GetProjectId();
             Scalar(storage, "INSERT INTO Person (ID) VALUES (2); INSERT INTO FactType (ID) VALUES (1000); INSERT INTO Tag (ID) VALUES (12); DROP INDEX PeopleIndex");
             storage.CleanDatabase();
@@ -112,9 +87,8 @@ namespace FTM.Data.DB.SQLite.Tests
         [Fact]
         public void ReadOnlyFileOpensReadOnlyAndUnlocked()
         {
-            var file = Path.Combine(_dir, "tree.ftm");
-            var storage = _factory.CreateStorageProvider(file);
-            storage.Create();
+            var storage = CreateTree("tree.ftm");
+            var file = storage.FileName;
             Assert.False(storage.IsReadOnly);
             storage.Close();
             File.SetAttributes(file, FileAttributes.ReadOnly);

@@ -8,6 +8,7 @@ using FTM.Data.DF.DataObjectProvider.Journal;
 using FTM.Data.DF.Utils;
 using FTM.Data.NextDB;
 using FTM.Data.NextDB.Objects;
+using FTM.Shared.Disposables;
 using FTM.Shared.Logging;
 
 namespace FTM.Data.DF.SQLiteImpl
@@ -21,6 +22,8 @@ namespace FTM.Data.DF.SQLiteImpl
         private readonly SQLiteDatabaseQueue _queue;
         private readonly SQLiteJournalProvider _journal;
         private readonly bool _dontCheckExclusiveAccess;
+        private SQLiteDQTransaction _transaction;
+        private ILogStream _logStream;
 
         /// <summary>
         /// With create, makes the tree; else opens it, read-only when the file is, and with an
@@ -83,7 +86,8 @@ namespace FTM.Data.DF.SQLiteImpl
 
         public IDQTransaction BeginTransaction()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            _transaction = new SQLiteDQTransaction(_queue);
+            return _transaction;
         }
 
         /// <summary>
@@ -104,49 +108,117 @@ namespace FTM.Data.DF.SQLiteImpl
             return new SQLiteDataObjectProvider(_queue, NextDbSetting.MetaData.Table);
         }
 
+        /// <summary>
+        /// Commits the transaction that BeginTransaction opened, if it is still open. The progress
+        /// gets (done, total) and stops the commit by returning false.
+        /// </summary>
         public void Commit(Func<int, int, bool> progress = null)
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            if (_transaction == null || !_transaction.IsOpen)
+            {
+                return;
+            }
+            if (progress != null && !progress(0, 1))
+            {
+                return;
+            }
+            _transaction.Commit();
+            progress?.Invoke(1, 1);
         }
 
         public void CompactDatabase()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            Execute("VACUUM");
         }
 
+        /// <summary>
+        /// Copies the whole database into the file; the progress gets percents and stops the copy
+        /// by returning false.
+        /// </summary>
         public void FullBackupTo(string fileName, Func<int, bool> progress)
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            var builder = new SQLiteConnectionStringBuilder(ConnectionString)
+            {
+                DataSource = fileName.PrepareDataSourceFilePath(),
+                FailIfMissing = false,
+                ReadOnly = false,
+            };
+            _queue.ExecuteSync(connection =>
+            {
+                using (var destination = new SQLiteConnection(builder.ConnectionString))
+                {
+                    destination.Open();
+                    var pages = -1;
+                    SQLiteBackupCallback callback = null;
+                    if (progress != null)
+                    {
+                        // About a hundred steps, so that each step is a percent.
+                        pages = Math.Max(1, Convert.ToInt32(Scalar(connection, "PRAGMA page_count")) / 100);
+                        callback = (source, sourceName, target, targetName, stepPages, remainingPages, totalPages, retry) =>
+                            progress(100 * (totalPages - remainingPages) / totalPages);
+                    }
+                    connection.BackupDatabase(destination, "main", "main", pages, callback, -1);
+                }
+            });
         }
 
+        /// <summary>
+        /// Lets go of the file; until it is taken back, the queue hands its actions a null connection.
+        /// </summary>
         public void TemporaryCloseConnection()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            _queue.Execute(connection =>
+            {
+                connection?.Dispose();
+                _queue.Connection = null;
+            });
         }
 
         public void OpenTemporaryClosedConnection()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            _queue.Execute(connection => _queue.Connection = connection ?? OpenConnection());
         }
 
+        /// <summary>
+        /// Writes the statements that the connection runs, and the extended info, to the stream.
+        /// </summary>
         public void EnableSQLLog(ILogStream logStream, string extendedInfo = null)
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            _logStream = logStream;
+            if (extendedInfo != null)
+            {
+                logStream.WriteLine(extendedInfo);
+            }
+            _queue.Execute(connection =>
+            {
+                connection.Trace -= WriteStatement;
+                connection.Trace += WriteStatement;
+            });
         }
 
         public void DisableSQLLog(string extendedInfo)
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            _queue.Execute(connection => connection.Trace -= WriteStatement);
+            if (extendedInfo != null)
+            {
+                _logStream?.WriteLine(extendedInfo);
+            }
+            _logStream = null;
         }
 
+        /// <summary>
+        /// Disposing the result sets back the journal mode there was before.
+        /// </summary>
         public IDisposable EnableWalMode()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            var previous = Scalar("PRAGMA journal_mode");
+            Execute("PRAGMA journal_mode = WAL");
+            return Disposable.Create(() => Execute("PRAGMA journal_mode = " + previous));
         }
 
         public int GetPageSize()
         {
-            throw new NotImplementedException("issue 5: Working copies");
+            return Convert.ToInt32(Scalar("PRAGMA page_size"));
         }
 
         public void CopySyncDbTo(string filename)
@@ -156,6 +228,7 @@ namespace FTM.Data.DF.SQLiteImpl
 
         public void Dispose()
         {
+            _transaction?.Dispose();
             _queue.Execute(connection => connection?.Dispose());
             _queue.Dispose();
         }
@@ -180,6 +253,26 @@ namespace FTM.Data.DF.SQLiteImpl
                 throw;
             }
             return connection;
+        }
+
+        private void WriteStatement(object sender, TraceEventArgs e)
+        {
+            _logStream?.WriteLine(e.Statement);
+        }
+
+        private object Scalar(string sql)
+        {
+            object result = null;
+            _queue.Execute(connection => result = Scalar(connection, sql));
+            return result;
+        }
+
+        private static object Scalar(SQLiteConnection connection, string sql)
+        {
+            using (var command = new SQLiteCommand(sql, connection))
+            {
+                return command.ExecuteScalar();
+            }
         }
 
         private void Execute(string sql)

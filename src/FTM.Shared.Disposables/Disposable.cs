@@ -6,10 +6,33 @@ namespace FTM.Shared.Disposables
     {
         public static IDisposable Empty { get; } = new EmptyDisposable();
 
+        /// <summary>
+        /// An IDisposable whose Dispose runs the action.
+        /// </summary>
+        public static IDisposable Create(Action dispose)
+        {
+            return new ActionDisposable(dispose);
+        }
+
         private class EmptyDisposable : IDisposable
         {
             public void Dispose()
             {
+            }
+        }
+
+        private class ActionDisposable : IDisposable
+        {
+            private readonly Action _dispose;
+
+            public ActionDisposable(Action dispose)
+            {
+                _dispose = dispose;
+            }
+
+            public void Dispose()
+            {
+                _dispose();
             }
         }
     }
