@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 
 namespace FTM.Shared
 {
@@ -12,14 +12,20 @@ namespace FTM.Shared
             return treeFileName + ".syncmap";
         }
 
+        /// <summary>
+        /// A stored path made usable: trimmed, without the characters that no path may hold.
+        /// </summary>
         public static string GetValidatedFilePath(string filePath)
         {
-            throw new NotImplementedException("issue 10: Media consolidation");
+            return string.Concat(filePath.Split(Path.GetInvalidPathChars())).Trim();
         }
 
+        /// <summary>
+        /// The file name after the last separator, a backslash or a slash.
+        /// </summary>
         public static string GetFileName(string filePath)
         {
-            throw new NotImplementedException("issue 10: Media consolidation");
+            return filePath.Substring(filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
         }
     }
 }
