@@ -11,7 +11,7 @@ namespace FTM.Shared
         public static string CreateUniqueZipEntryPath(string folder, string filePath, string entryFileName, ICollection<string> takenEntries)
         {
             string name = entryFileName ?? FileUtils.GetFileName(filePath);
-            string prefix = folder.Replace('\\', '/').TrimEnd('/') + "/";
+            string prefix = folder.Replace('\\', '/') + "/";
             string entry = prefix + name;
             for (int counter = 1; takenEntries.Contains(entry); counter++)
             {
