@@ -1,1 +1,0 @@
-namespace FTM.Data.DB.Properties { public class Resources { public static string AnalyzeFactProgress, AnalyzePeopleProgress, AnalyzeChildrenProgress, AnalyzeMediaLinkProgress, AnalyzeCitationsProgress; } }
