@@ -58,7 +58,7 @@ namespace FTM.Data.DB.SQLite.Tests
             Sql("INSERT INTO MediaFile (ID, FileName) VALUES (1, @p0), (2, @p1), (3, '~\\old.jpg'), (4, @p2), (5, '')",
                 a, b, Path.Combine(_dir, "c", "gone.jpg"));
 
-            IMediaConsolidator consolidator = new SQLiteConsolidateMedia();
+            var consolidator = new SQLiteProviderFactory().CreateDataProvider(new SQLiteStorageProviderNext(_tree), false).CreateMediaConsolidator();
             consolidator.ConsolidateMedia(_tree);
 
             string media = Path.Combine(_dir, "Tree Media\\");
