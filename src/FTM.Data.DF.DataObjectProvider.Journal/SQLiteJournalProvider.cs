@@ -1,45 +1,149 @@
 using System;
+using System.Data.SQLite;
+using System.IO;
 using FTM.Data.DF.SQLiteImpl;
+using FTM.Data.NextDB;
 
 namespace FTM.Data.DF.DataObjectProvider.Journal
 {
     /// <summary>
-    /// The sync journal of one open copy of a tree.
+    /// The sync journal of one open copy of a tree. The journal rows and the initial merged values
+    /// are kept in the tree; temporary triggers on the queue's connection add the rows while
+    /// journaling is on.
     /// </summary>
     public class SQLiteJournalProvider : ITreeVaultJournalProvider, ISyncDbLogHelper
     {
+        internal const string JournalTable = "TreeVaultJournal";
+
+        internal static readonly string[] Operations = { "INSERT", "UPDATE", "DELETE" };
+
+        // {0} is the schema prefix.
+        private const string CreateTables =
+            "CREATE TABLE IF NOT EXISTS {0}TreeVaultJournal (ID INTEGER PRIMARY KEY, SyncId GUID, StartVersion TEXT, " +
+            "TableName TEXT, RecordID INTEGER, Operation TEXT, ChangeDate DATETIME); " +
+            "CREATE TABLE IF NOT EXISTS {0}TreeVaultJournalInfo (Name TEXT PRIMARY KEY, Value TEXT)";
+
+        private readonly IDatabaseQueue _databaseQueue;
+
         public SQLiteJournalProvider(IDatabaseQueue databaseQueue)
         {
+            _databaseQueue = databaseQueue;
         }
 
         public void StartJournaling(Guid syncId, string startVersion)
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            _databaseQueue.ExecuteSync(connection =>
+            {
+                Execute(connection, string.Format(CreateTables, "main."));
+                Execute(connection, "CREATE TEMP TABLE IF NOT EXISTS TreeVaultJournalSession (SyncId GUID, StartVersion TEXT); " +
+                                    "DELETE FROM temp.TreeVaultJournalSession");
+                Execute(connection, "INSERT INTO temp.TreeVaultJournalSession VALUES (@p0, @p1)", syncId, startVersion);
+                foreach (var dataObject in NextDbUtil.DataObjects)
+                {
+                    var table = dataObject.Table.TableName;
+                    foreach (var operation in Operations)
+                    {
+                        Execute(connection, $"CREATE TEMP TRIGGER IF NOT EXISTS [{TriggerName(table, operation)}] AFTER {operation} ON [{table}] " +
+                                            "BEGIN INSERT INTO TreeVaultJournal (SyncId, StartVersion, TableName, RecordID, Operation, ChangeDate) " +
+                                            $"SELECT SyncId, StartVersion, '{table}', {(operation == "DELETE" ? "OLD" : "NEW")}.ID, '{operation}', " +
+                                            "strftime('%s', 'now') FROM TreeVaultJournalSession; END");
+                    }
+                }
+            });
         }
 
         public void FinishJournaling()
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            _databaseQueue.ExecuteSync(connection =>
+            {
+                foreach (var dataObject in NextDbUtil.DataObjects)
+                {
+                    foreach (var operation in Operations)
+                        Execute(connection, $"DROP TRIGGER IF EXISTS temp.[{TriggerName(dataObject.Table.TableName, operation)}]");
+                }
+            });
         }
 
         public void SetInitialMergedToCloudVersion(string version)
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            SetInfo("InitialMergedToCloudVersion", version);
         }
 
         public void SetInitialMergedToTreeVaultForkId(string forkId)
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            SetInfo("InitialMergedToTreeVaultForkId", forkId);
         }
 
         public long GetTotalRecordCount()
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            long count = 0;
+            _databaseQueue.ExecuteSync(connection =>
+            {
+                if (HasJournal(connection))
+                {
+                    using (var command = new SQLiteCommand($"SELECT count(*) FROM main.{JournalTable}", connection))
+                        count = Convert.ToInt64(command.ExecuteScalar());
+                }
+            });
+            return count;
         }
 
+        /// <summary>
+        /// Writes the journal and the initial merged values into a new database file.
+        /// </summary>
         public void CopySyncDbTo(string filename)
         {
-            throw new NotImplementedException("issue 6: Sync journal");
+            File.Delete(filename);
+            _databaseQueue.ExecuteSync(connection =>
+            {
+                Execute(connection, "ATTACH DATABASE @p0 AS syncdb", filename);
+                try
+                {
+                    Execute(connection, string.Format(CreateTables, "syncdb."));
+                    if (HasJournal(connection))
+                    {
+                        Execute(connection, "INSERT INTO syncdb.TreeVaultJournal SELECT * FROM main.TreeVaultJournal; " +
+                                            "INSERT INTO syncdb.TreeVaultJournalInfo SELECT * FROM main.TreeVaultJournalInfo");
+                    }
+                }
+                finally
+                {
+                    Execute(connection, "DETACH DATABASE syncdb");
+                }
+            });
+        }
+
+        internal static bool HasJournal(SQLiteConnection connection)
+        {
+            using (var command = new SQLiteCommand("SELECT count(*) FROM main.sqlite_master WHERE type = 'table' AND name = @p0", connection))
+            {
+                command.Parameters.AddWithValue("@p0", JournalTable);
+                return Convert.ToInt64(command.ExecuteScalar()) > 0;
+            }
+        }
+
+        private static string TriggerName(string table, string operation)
+        {
+            return $"{JournalTable}_{table}_{operation}";
+        }
+
+        private void SetInfo(string name, string value)
+        {
+            _databaseQueue.ExecuteSync(connection =>
+            {
+                Execute(connection, string.Format(CreateTables, "main."));
+                Execute(connection, "INSERT OR REPLACE INTO main.TreeVaultJournalInfo (Name, Value) VALUES (@p0, @p1)", name, value);
+            });
+        }
+
+        private static void Execute(SQLiteConnection connection, string sql, params object[] values)
+        {
+            using (var command = new SQLiteCommand(sql, connection))
+            {
+                for (var i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                command.ExecuteNonQuery();
+            }
         }
     }
 }
