@@ -1,65 +1,80 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
-using System.Threading.Tasks;
-using FTM.Data.DF.DataObjectProvider.Journal;
-using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.Utils.DbAnalyzer;
-using FTM.Data.NextDB;
 using Xunit;
 
 namespace FTM.Data.DB.SQLite.Tests
 {
-    public class JournalTests
+    public class JournalTests : IDisposable
     {
-        private class Queue : IDatabaseQueue
+        private const string Changes = "INSERT INTO Tag (ID, Name) VALUES (905, 'a'); UPDATE Tag SET Name = 'b' WHERE ID = 905; DELETE FROM Tag WHERE ID = 905";
+        private const string Rows = "SELECT group_concat(Row) FROM (SELECT TableName || ' ' || RecordID || ' ' || Operation || ' ' || StartVersion AS Row FROM TreeVaultJournal ORDER BY ID)";
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "JournalTests" + Guid.NewGuid().ToString("N"));
+
+        public JournalTests()
         {
-            public SQLiteConnection C;
-            public void ExecuteSync(Action<SQLiteConnection> action) { action(C); }
-            public Task ExecuteAsync(Action<SQLiteConnection> action) { action(C); return Task.CompletedTask; }
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private static ISQLiteStorageProviderNext Tree(string file, bool inMemory)
+        {
+            return inMemory ? new SQLiteInMemStorageProviderNext(file) : (ISQLiteStorageProviderNext)new SQLiteProviderFactory().CreateStorageProvider(file);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JournalRecordsChangesWhileOnAndKeepsItsValues(bool inMemory)
+        {
+            var file = Path.Combine(_dir, "tree.ftm");
+            var tree = Tree(file, inMemory);
+            Assert.True(tree.Create());
+            Assert.Equal(0L, tree.GetTreeSizeInfo().TotalSize);
+            tree.StartTreeVaultJournaling(Guid.NewGuid(), "v1");
+            tree.ExecuteAction(connection => SqlFunctionTests.Scalar(connection, Changes));
+            Assert.Equal((new FileInfo(file).Length, 3L), tree.GetTreeSizeInfo());
+            tree.FinishTreeVaultJournaling();
+            TreeFileTests.Scalar(tree, "INSERT INTO Tag (ID, Name) VALUES (906, 'c')");
+            Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
+            tree.SetInitialMergedToTreeVaultVersion("v0");
+            tree.SetInitialTreeVaultForkId("fork");
+
+            // The second copy to the same path replaces the first.
+            var copy = Path.Combine(_dir, "sync.db");
+            tree.CopySyncDbTo(copy);
+            tree.CopySyncDbTo(copy);
+            using (var sync = new SQLiteConnection("Data Source=" + copy))
+            {
+                sync.Open();
+                Assert.Equal("Tag 905 INSERT v1,Tag 905 UPDATE v1,Tag 905 DELETE v1", SqlFunctionTests.Scalar(sync, Rows));
+            }
+
+            tree.Close();
+            tree = Tree(file, inMemory);
+            tree.Open();
+            Assert.Equal("fork,v0", TreeFileTests.Scalar(tree, "SELECT group_concat(Value) FROM (SELECT Value FROM TreeVaultJournalInfo ORDER BY Name DESC)"));
+            Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
+            tree.Close();
         }
 
         [Fact]
-        public void RawJournal()
+        public void ValidateAndFixJournalDropsRowsThatCannotBeReplayed()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "journaltests-raw");
-            Directory.CreateDirectory(dir);
-            var file = Path.Combine(dir, "tree.db");
-            File.Delete(file);
-            using (var c = new SQLiteConnection("Data Source=" + file))
-            {
-                c.Open();
-                var q = new Queue { C = c };
-                var j = new SQLiteJournalProvider(q);
-                Assert.Equal(0L, j.GetTotalRecordCount());
-                JournalAnalyzer.ValidateAndFixJournal(c);
-                foreach (var o in NextDbUtil.DataObjects)
-                    SqlFunctionTests.Scalar(c, $"CREATE TABLE [{o.Table.TableName}] (ID INTEGER PRIMARY KEY, Name TEXT)");
-                j.StartJournaling(Guid.NewGuid(), "v1");
-                SqlFunctionTests.Scalar(c, "INSERT INTO Person (Name) VALUES ('a')");
-                SqlFunctionTests.Scalar(c, "UPDATE Person SET Name = 'b'");
-                SqlFunctionTests.Scalar(c, "DELETE FROM Person");
-                Assert.Equal(3L, j.GetTotalRecordCount());
-                j.FinishJournaling();
-                SqlFunctionTests.Scalar(c, "INSERT INTO Fact (Name) VALUES ('a')");
-                Assert.Equal(3L, j.GetTotalRecordCount());
-                j.SetInitialMergedToCloudVersion("v0");
-                j.SetInitialMergedToTreeVaultForkId("f0");
-                j.SetInitialMergedToTreeVaultForkId("f1");
-                var copy = Path.Combine(dir, "sync.db");
-                j.CopySyncDbTo(copy);
-                using (var s = new SQLiteConnection("Data Source=" + copy))
-                {
-                    s.Open();
-                    Assert.Equal(3L, SqlFunctionTests.Scalar(s, "SELECT count(*) FROM TreeVaultJournal"));
-                    Assert.Equal("f1", SqlFunctionTests.Scalar(s, "SELECT Value FROM TreeVaultJournalInfo WHERE Name = 'InitialMergedToTreeVaultForkId'"));
-                    Assert.Equal("Person,INSERT,v1", SqlFunctionTests.Scalar(s, "SELECT TableName || ',' || Operation || ',' || StartVersion FROM TreeVaultJournal WHERE ID = 1"));
-                }
-                SqlFunctionTests.Scalar(c, "UPDATE TreeVaultJournal SET TableName = 'Nope' WHERE ID = 1; UPDATE TreeVaultJournal SET Operation = 'X' WHERE ID = 2");
-                JournalAnalyzer.ValidateAndFixJournal(c);
-                Assert.Equal(1L, j.GetTotalRecordCount());
-            }
-            Directory.Delete(dir, true);
+            var tree = Tree(Path.Combine(_dir, "tree.ftm"), false);
+            tree.Create();
+            // A tree without a journal is left as it is.
+            tree.ExecuteAction(JournalAnalyzer.ValidateAndFixJournal);
+            tree.StartTreeVaultJournaling(Guid.NewGuid());
+            TreeFileTests.Scalar(tree, Changes + "; UPDATE TreeVaultJournal SET TableName = 'Nope' WHERE ID = 1; UPDATE TreeVaultJournal SET Operation = 'MERGE' WHERE ID = 3");
+            tree.ExecuteAction(JournalAnalyzer.ValidateAndFixJournal);
+            Assert.Equal("Tag 905 UPDATE ", TreeFileTests.Scalar(tree, Rows.Replace("StartVersion", "ifnull(StartVersion, '')")));
+            tree.Close();
         }
     }
 }
