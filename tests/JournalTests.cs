@@ -6,25 +6,14 @@ using Xunit;
 
 namespace FTM.Data.DB.SQLite.Tests
 {
-    public class JournalTests : IDisposable
+    public class JournalTests : TreeTestBase
     {
         private const string Changes = "INSERT INTO Tag (ID, Name) VALUES (905, 'a'); UPDATE Tag SET Name = 'b' WHERE ID = 905; DELETE FROM Tag WHERE ID = 905";
         private const string Rows = "SELECT group_concat(Row) FROM (SELECT TableName || ' ' || RecordID || ' ' || Operation || ' ' || StartVersion AS Row FROM TreeVaultJournal ORDER BY ID)";
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "JournalTests" + Guid.NewGuid().ToString("N"));
 
-        public JournalTests()
+        private ISQLiteStorageProviderNext Tree(string file, bool inMemory)
         {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_dir, true);
-        }
-
-        private static ISQLiteStorageProviderNext Tree(string file, bool inMemory)
-        {
-            return inMemory ? new SQLiteInMemStorageProviderNext(file) : (ISQLiteStorageProviderNext)new SQLiteProviderFactory().CreateStorageProvider(file);
+            return inMemory ? new SQLiteInMemStorageProviderNext(file) : (ISQLiteStorageProviderNext)_factory.CreateStorageProvider(file);
         }
 
         [Theory]
@@ -40,7 +29,7 @@ namespace FTM.Data.DB.SQLite.Tests
             tree.ExecuteAction(connection => SqlFunctionTests.Scalar(connection, Changes));
             Assert.Equal((new FileInfo(file).Length, 3L), tree.GetTreeSizeInfo());
             tree.FinishTreeVaultJournaling();
-            TreeFileTests.Scalar(tree, "INSERT INTO Tag (ID, Name) VALUES (906, 'c')");
+            Scalar(tree, "INSERT INTO Tag (ID, Name) VALUES (906, 'c')");
             Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
             tree.SetInitialMergedToTreeVaultVersion("v0");
             tree.SetInitialTreeVaultForkId("fork");
@@ -58,7 +47,7 @@ namespace FTM.Data.DB.SQLite.Tests
             tree.Close();
             tree = Tree(file, inMemory);
             tree.Open();
-            Assert.Equal("fork,v0", TreeFileTests.Scalar(tree, "SELECT group_concat(Value) FROM (SELECT Value FROM TreeVaultJournalInfo ORDER BY Name DESC)"));
+            Assert.Equal("fork,v0", Scalar(tree, "SELECT group_concat(Value) FROM (SELECT Value FROM TreeVaultJournalInfo ORDER BY Name DESC)"));
             Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
             tree.Close();
         }
@@ -66,14 +55,13 @@ namespace FTM.Data.DB.SQLite.Tests
         [Fact]
         public void ValidateAndFixJournalDropsRowsThatCannotBeReplayed()
         {
-            var tree = Tree(Path.Combine(_dir, "tree.ftm"), false);
-            tree.Create();
+            var tree = CreateTree("tree.ftm");
             // A tree without a journal is left as it is.
             tree.ExecuteAction(JournalAnalyzer.ValidateAndFixJournal);
             tree.StartTreeVaultJournaling(Guid.NewGuid());
-            TreeFileTests.Scalar(tree, Changes + "; UPDATE TreeVaultJournal SET TableName = 'Nope' WHERE ID = 1; UPDATE TreeVaultJournal SET Operation = 'MERGE' WHERE ID = 3");
+            Scalar(tree, Changes + "; UPDATE TreeVaultJournal SET TableName = 'Nope' WHERE ID = 1; UPDATE TreeVaultJournal SET Operation = 'MERGE' WHERE ID = 3");
             tree.ExecuteAction(JournalAnalyzer.ValidateAndFixJournal);
-            Assert.Equal("Tag 905 UPDATE ", TreeFileTests.Scalar(tree, Rows.Replace("StartVersion", "ifnull(StartVersion, '')")));
+            Assert.Equal("Tag 905 UPDATE ", Scalar(tree, Rows.Replace("StartVersion", "ifnull(StartVersion, '')")));
             tree.Close();
         }
     }
