@@ -7,24 +7,21 @@ using Xunit;
 
 namespace FTM.Data.DB.SQLite.Tests
 {
-    public class DataProviderTests : IDisposable
+    public class DataProviderTests : TreeTestBase
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "dp-" + Guid.NewGuid().ToString("N"));
         private readonly ISQLiteStorageProviderNext _storage;
         private readonly IFtmDatabaseNext _tree;
 
         public DataProviderTests()
         {
-            Directory.CreateDirectory(_folder);
-            var factory = new SQLiteProviderFactory();
-            _storage = (ISQLiteStorageProviderNext)factory.CreateStorageProvider(Path.Combine(_folder, "tree.ftm"));
-            _tree = factory.CreateDataProvider(_storage, true);
+            _storage = (ISQLiteStorageProviderNext)_factory.CreateStorageProvider(Path.Combine(_dir, "tree.ftm"));
+            _tree = _factory.CreateDataProvider(_storage, true);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _storage.Close();
-            Directory.Delete(_folder, true);
+            base.Dispose();
         }
 
         private class Boundary : ICommandBoundary
@@ -34,12 +31,7 @@ namespace FTM.Data.DB.SQLite.Tests
             public void Cancel() => Outcome = "cancelled";
         }
 
-        private object Query(string sql)
-        {
-            object result = null;
-            _storage.ExecuteAction(connection => result = new SQLiteCommand(sql, connection).ExecuteScalar());
-            return result;
-        }
+        private object Query(string sql) => Scalar(_storage, sql);
 
         private void Execute(string sql)
         {

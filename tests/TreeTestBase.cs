@@ -17,7 +17,7 @@ namespace FTM.Data.DB.SQLite.Tests
             Directory.CreateDirectory(_dir);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (var file in Directory.GetFiles(_dir))
             {
