@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using FTM.Data.DB.SQLite.Properties;
-using FTM.Data.DF.SQLiteImpl;
 using Xunit;
 
 namespace FTM.Data.DB.SQLite.Tests
 {
-    public class AnalyzerTests : IDisposable
+    public class AnalyzerTests : TreeTestBase
     {
         // Link tables: 1 Relationship, 2 Fact, 3 Source, 5 Person. Fact types: 1 Name, 2 Birth,
         // 3 Death, 4 Marriage, 48 Sex.
@@ -35,41 +33,30 @@ INSERT INTO Repository (ID) VALUES (1);
 INSERT INTO MasterSource (ID, RepositoryID) VALUES (1, 91);
 INSERT INTO Source (ID, MasterSourceID) VALUES (1, 92);
 INSERT INTO SourceLink (ID, LinkTableID, LinkID, SourceID) VALUES (1, 2, 999, 1), (2, 2, 5, 90), (3, 2, 5, 1);
-INSERT INTO Tag (ID, Name) VALUES (1, 'SYS_BOOKMARK');
 INSERT INTO TagLink (ID, TagID) VALUES (1, 89), (2, 1);
 INSERT INTO PersonExternal (ID, PersonID) VALUES (1, 88), (2, 2);
-INSERT INTO Setting (ID, Name, StringValue) VALUES (10, 'SortOptions', 'FamilyName');
+INSERT INTO Setting (Name, StringValue) VALUES ('SortOptions', 'FamilyName');
 INSERT INTO Publication (ID, Name, Xml) VALUES (1, 'bad', CAST(X'3CC3283E' AS TEXT)), (2, 'good', '<é/>');
 INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
   (1, 'f', '[{""Field"":""givenname"",""Value"":""x""}]', 1), (2, 'g', '[{""Field"":""GivenName"",""Value"":""y""}]', 1);";
 
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "AnalyzerTests_" + Guid.NewGuid().ToString("N"));
-        private readonly List<SQLiteConnection> _connections = new List<SQLiteConnection>();
-
-        public AnalyzerTests()
+        /// <summary>
+        /// A tree made by the factory, damaged with foreign keys off and opened for analysis.
+        /// </summary>
+        private ISQLiteStorageProviderNext DamagedTree(string damage)
         {
-            Directory.CreateDirectory(_folder);
+            var storage = CreateTree("tree.ftm");
+            storage.ExecuteAction(c => Query(c, "PRAGMA foreign_keys = OFF;" + damage + "PRAGMA foreign_keys = ON;"));
+            storage.Close();
+            storage.OpenForAnalyze();
+            return storage;
         }
 
-        public void Dispose()
+        private static string Query(ISQLiteStorageProviderNext storage, string sql)
         {
-            _connections.ForEach(c => c.Dispose());
-            Directory.Delete(_folder, true);
-        }
-
-        private SQLiteConnection CreateTree(string damage)
-        {
-            var file = Path.Combine(_folder, _connections.Count + ".ftm");
-            var connection = new SQLiteConnection("Data Source=" + file + ";DateTimeFormat=UnixEpoch;DateTimeKind=Utc;Foreign Keys=False").OpenAndReturn();
-            _connections.Add(connection);
-            Query(connection, Resources.SQLite + Resources.SQLite_Index + Resources.SQLite_Seed);
-            Query(connection, damage);
-            return connection;
-        }
-
-        private static SQLiteDatabaseAnalyzer Analyzer(SQLiteConnection connection, bool extended)
-        {
-            return new SQLiteDatabaseAnalyzer(connection.FileName, new SingleThreadDatabaseQueue(connection, false), extended);
+            string result = null;
+            storage.ExecuteAction(c => result = Query(c, sql));
+            return result;
         }
 
         /// <summary>
@@ -89,17 +76,17 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
             return string.Join(";", rows);
         }
 
-        private static string Dump(SQLiteConnection connection)
+        private static string Dump(ISQLiteStorageProviderNext storage)
         {
-            var tables = Query(connection, "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name").Split(';');
-            return string.Join("|", tables.Select(t => t + ":" + Query(connection, "SELECT * FROM \"" + t + "\"")));
+            var tables = Query(storage, "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name").Split(';');
+            return string.Join("|", tables.Select(t => t + ":" + Query(storage, "SELECT * FROM \"" + t + "\"")));
         }
 
         [Fact]
         public void AnalyzeRepairsADamagedTreeAndCountsTheFixes()
         {
-            var tree = CreateTree(Damage);
-            var analyzer = Analyzer(tree, false);
+            var tree = DamagedTree(Damage);
+            var analyzer = tree.CreateAnalyzer(false);
             var percents = new List<int>();
             analyzer.ProgressChanged += (sender, e) => percents.Add(e.ProgressPercentage);
 
@@ -133,16 +120,16 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
             // Only the extended analysis resets the sort order and deletes the publication.
             Assert.Equal("FamilyName|2", Query(tree, "SELECT (SELECT StringValue FROM Setting WHERE Name = 'SortOptions') || '|' || (SELECT count(*) FROM Publication)"));
 
-            Analyzer(tree, true).Analyze();
+            tree.CreateAnalyzer(true).Analyze();
             Assert.Equal("|good", Query(tree, "SELECT (SELECT StringValue FROM Setting WHERE Name = 'SortOptions') || '|' || (SELECT group_concat(Name) FROM Publication)"));
         }
 
         [Fact]
         public void CancelFromProgressChangedLeavesTheTreeAsItWas()
         {
-            var tree = CreateTree(Damage);
+            var tree = DamagedTree(Damage);
             var before = Dump(tree);
-            var analyzer = Analyzer(tree, false);
+            var analyzer = tree.CreateAnalyzer(false);
             analyzer.ProgressChanged += (sender, e) => analyzer.Cancel();
 
             Assert.ThrowsAny<OperationCanceledException>(() => analyzer.Analyze());
@@ -153,11 +140,11 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
         public void ATreeWithTheSixteenSyncTablesRunsTheSyncPasses()
         {
             var names = "State Person Relationship Fact WebLink Note Repository Source Citation Artifact Place MediaLink ChildRelationship Tag TagLink PersonExternal";
-            var tree = CreateTree(string.Concat(names.Split(' ').Select(n => "CREATE TABLE Sync_" + n + " (ID INTEGER PRIMARY KEY, FtmId " + (n == "State" ? "GUID);" : "TEXT);"))) +
+            var tree = DamagedTree(string.Concat(names.Split(' ').Select(n => "CREATE TABLE Sync_" + n + " (ID INTEGER PRIMARY KEY, FtmId " + (n == "State" ? "GUID);" : "TEXT);"))) +
                 "INSERT INTO Sync_State (FtmId) VALUES ('0f8fad5b-d9cb-469f-a165-70867728950e'); INSERT INTO Sync_Person (FtmId) VALUES ('40'); " +
                 "INSERT INTO Sync_Relationship (FtmId) VALUES ('2_3_50'); INSERT INTO Sync_Fact (FtmId) VALUES ('60_1');");
 
-            Analyzer(tree, false).Analyze();
+            tree.CreateAnalyzer(false).Analyze();
             // The sequences pass took the sync ids, and the last sync pass stored the GUID as a blob.
             Assert.Equal("Fact,60;Person,40;Relationship,50", Query(tree, "SELECT name, seq FROM sqlite_sequence WHERE name IN ('Person', 'Relationship', 'Fact') ORDER BY name"));
             Assert.Equal("blob", Query(tree, "SELECT typeof(FtmId) FROM Sync_State"));
@@ -166,20 +153,19 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
         [Fact]
         public void AnalyzeRebuildsACorruptFileAndRunsAgain()
         {
-            var tree = CreateTree("PRAGMA user_version = 20160317; INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, Preferred, Text) VALUES (1, 99, 5, 2, 1, NULL), (2, 1, 5, 1, 1, 'Al /Bo/');");
+            var tree = DamagedTree("INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, Preferred, Text) VALUES (1, 99, 5, 2, 1, NULL), (2, 1, 5, 1, 1, 'Al /Bo/');");
             var page = long.Parse(Query(tree, "SELECT rootpage FROM sqlite_master WHERE name = 'FactTypeIndex'"));
             var size = int.Parse(Query(tree, "PRAGMA page_size"));
-            var fileName = tree.FileName;
             tree.Close();
             // Garbage over the index's page: reading it gives SQLITE_CORRUPT; the tables are whole.
-            using (var file = new FileStream(fileName, FileMode.Open, FileAccess.Write))
+            using (var file = new FileStream(tree.FileName, FileMode.Open, FileAccess.Write))
             {
                 file.Position = (page - 1) * size;
                 file.Write(Enumerable.Repeat((byte)0xFF, size).ToArray(), 0, size);
             }
-            tree.Open();
+            tree.OpenForAnalyze();
 
-            Assert.True(Analyzer(tree, false).Analyze() > 0);
+            Assert.True(tree.CreateAnalyzer(false).Analyze() > 0);
             Assert.Equal("ok", Query(tree, "PRAGMA quick_check"));
             Assert.Equal("2,Al /Bo/,Al", Query(tree, "SELECT f.ID, f.Text, p.GivenName FROM Fact f JOIN Person p ON p.NameFactID = f.ID"));
             Assert.Equal("20160317", Query(tree, "PRAGMA user_version"));
