@@ -2119,7 +2119,7 @@ namespace FTM.Data.DB.SQLite
         using (var cmd = connection.CreateCommand())
           {
           cmd.CommandText = @"SELECT p.ID, p.PreferredMediaFileID, ml.MediaFileID FROM Person p LEFT OUTER JOIN MediaLink ml ON p.ID = ml.LinkID AND p.PreferredMediaFileID = ml.MediaFileID AND ml.LinkTableID = @linkTableId WHERE p.PreferredMediaFileID IS NOT NULL AND ml.LinkID IS NULL";
-          cmd.Parameters.Add("@LinkTableId", DbType.Int32).Value = NextDbPersonMetaData.Table.LinkTableID;
+          cmd.Parameters.Add("@linkTableId", DbType.Int32).Value = NextDbPersonMetaData.Table.LinkTableID;
 
           using (SQLiteDataReader reader = cmd.ExecuteReader(state.CancellationToken))
             {

@@ -22,12 +22,13 @@ INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, PlaceID, Preferred, Date,
   (10, 2, 5, 77, NULL, 1, NULL, NULL), (11, 2, 5, 2, 55, 1, NULL, NULL),
   (12, 4, 5, 1, NULL, 1, NULL, 'Cy /Lee/'), (13, 5, 5, 1, NULL, 1, NULL, 'Di /Lee/');
 UPDATE Person SET NameFactID = 3 WHERE ID = 4;
+UPDATE Person SET PreferredMediaFileID = ID - 1 WHERE ID IN (2, 3);
 UPDATE Person SET NameFactID = 13, SexFactID = 86, BirthPlaceID = 85, DeathPlaceID = 84, MarriagePlaceID = 83, DeathFactID = 87,
   MarriageFactID = 82, PreferredRelID = 81, PreferredMediaFileID = 80 WHERE ID = 5;
 INSERT INTO Relationship (ID, Person1ID, Person2ID) VALUES (10, 2, 3), (11, 3, 2), (12, 97, 96);
 INSERT INTO ChildRelationship (ID, PersonID, RelationshipID, Preferred) VALUES (1, 4, 10, 1), (2, 5, 11, 1), (3, 95, 10, 1), (4, 4, 94, 0);
 INSERT INTO MediaFile (ID, FileName) VALUES (1, 'a.jpg'), (2, 'b.jpg');
-INSERT INTO MediaLink (ID, LinkTableID, LinkID, MediaFileID) VALUES (1, 1, 10, 1), (2, 1, 11, 2), (3, 5, 99, 1), (4, 2, 999, 1), (5, 5, 2, 93);
+INSERT INTO MediaLink (ID, LinkTableID, LinkID, MediaFileID) VALUES (1, 1, 10, 1), (2, 1, 11, 2), (3, 5, 99, 1), (4, 2, 999, 1), (5, 5, 2, 93), (6, 5, 2, 1);
 INSERT INTO Note (ID, LinkTableID, LinkID, Category, NoteText) VALUES (1, 1, 10, 1, 'a'), (2, 1, 11, 2, 'b'), (-3, 5, 2, 1, 'c');
 INSERT INTO Repository (ID) VALUES (1);
 INSERT INTO MasterSource (ID, RepositoryID) VALUES (1, 91);
@@ -97,10 +98,11 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
             // Facts of a missing person, of a missing relationship, of another owner table and
             // of a missing type are gone; the fact with ID 0 moved to the end.
             Assert.Equal("4,5,6,7,8,9,11,12,13,14", Query(tree, "SELECT group_concat(ID) FROM (SELECT ID FROM Fact WHERE ID < 15 ORDER BY ID)"));
-            Assert.Equal("14,F", Query(tree, "SELECT SexFactID, Sex FROM Person WHERE ID = 2"));
+            Assert.Equal("14,F,1", Query(tree, "SELECT SexFactID, Sex, PreferredMediaFileID FROM Person WHERE ID = 2"));
             Assert.Equal("Ann /Lee/,Ann,Lee,Ann Lee,Lee, Ann;Bob /Ray/ Jr,Bob,Ray,Bob Ray Jr,Ray, Bob Jr;Cy /Lee/,Cy,Lee,Cy Lee,Lee, Cy",
                 Query(tree, "SELECT f.Text, GivenName, FamilyName, FullName, FullNameReversed FROM Person p JOIN Fact f ON f.ID = p.NameFactID WHERE p.ID IN (2, 3, 4) ORDER BY p.ID"));
-            Assert.Equal("5,1900,Paris,6,1950,Rome,7,1925", Query(tree, "SELECT BirthFactID, BirthDate, BirthPlace, DeathFactID, DeathDate, DeathPlace, MarriageFactID, MarriageDate FROM Person WHERE ID = 3"));
+            // Person 3 has no media link to its preferred media file.
+            Assert.Equal("5,1900,Paris,6,1950,Rome,7,1925,", Query(tree, "SELECT BirthFactID, BirthDate, BirthPlace, DeathFactID, DeathDate, DeathPlace, MarriageFactID, MarriageDate, PreferredMediaFileID FROM Person WHERE ID = 3"));
             Assert.Equal("", Query(tree, "SELECT ID FROM Person WHERE NameFactID IS NULL"));
             // The duplicate relationship is merged into the first, with its child, fact, media
             // link and note.
@@ -109,7 +111,7 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
                 "(SELECT group_concat(ID) FROM Fact WHERE LinkTableID = 1) || '|' || (SELECT group_concat(MediaFileID) FROM MediaLink WHERE LinkTableID = 1 AND LinkID = 10) || '|' || " +
                 "(SELECT group_concat(NoteText) FROM Note WHERE LinkTableID = 1 AND LinkID = 10)"));
             // Links to missing owners and dangling references.
-            Assert.Equal("1,2|3|2|2|,|,|NULL", Query(tree, "SELECT (SELECT group_concat(ID) FROM MediaLink) || '|' || (SELECT group_concat(ID) FROM SourceLink) || '|' || " +
+            Assert.Equal("1,2,6|3|2|2|,|,|NULL", Query(tree, "SELECT (SELECT group_concat(ID) FROM MediaLink) || '|' || (SELECT group_concat(ID) FROM SourceLink) || '|' || " +
                 "(SELECT group_concat(ID) FROM TagLink) || '|' || (SELECT group_concat(ID) FROM PersonExternal) || '|' || " +
                 "(SELECT ifnull(Person1ID, '') || ',' || ifnull(Person2ID, '') FROM Relationship WHERE ID = 12) || '|' || " +
                 "(SELECT ifnull(MasterSourceID, '') || ',' || ifnull((SELECT RepositoryID FROM MasterSource), '') FROM Source) || '|' || " +
