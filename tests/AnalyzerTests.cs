@@ -23,7 +23,7 @@ INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, PlaceID, Preferred, Date,
   (12, 4, 5, 1, NULL, 1, NULL, 'Cy /Lee/'), (13, 5, 5, 1, NULL, 1, NULL, 'Di /Lee/');
 UPDATE Person SET NameFactID = 3 WHERE ID = 4;
 UPDATE Person SET PreferredMediaFileID = ID - 1 WHERE ID IN (2, 3);
-UPDATE Person SET NameFactID = 13, SexFactID = 86, BirthPlaceID = 85, DeathPlaceID = 84, MarriagePlaceID = 83, DeathFactID = 87,
+UPDATE Person SET NameFactID = 79, SexFactID = 86, BirthPlaceID = 85, DeathPlaceID = 84, MarriagePlaceID = 83, DeathFactID = 87,
   MarriageFactID = 82, PreferredRelID = 81, PreferredMediaFileID = 80 WHERE ID = 5;
 INSERT INTO Relationship (ID, Person1ID, Person2ID) VALUES (10, 2, 3), (11, 3, 2), (12, 97, 96);
 INSERT INTO ChildRelationship (ID, PersonID, RelationshipID, Preferred) VALUES (1, 4, 10, 1), (2, 5, 11, 1), (3, 95, 10, 1), (4, 4, 94, 0);
