@@ -14,7 +14,7 @@ namespace FTM.Data.DB.SQLite.Tests
         private const string Damage = @"
 INSERT INTO Place (ID, Name) VALUES (1, 'Paris'), (2, 'Rome');
 INSERT INTO Person (ID, GivenName, FamilyName, NameSuffix, BirthFactID, BirthDate, DeathDate) VALUES
-  (2, 'Ann', 'Lee', '', NULL, NULL, NULL), (3, NULL, NULL, NULL, 500, 'stale', 'stale'), (4, 'Cy', 'Lee', '', NULL, NULL, NULL), (5, 'Di', 'Lee', '', NULL, NULL, NULL);
+  (2, 'Ann', 'Lee', '', NULL, NULL, NULL), (3, NULL, NULL, NULL, 500, 'stale', 'stale'), (4, 'Cy', 'Lee', '', NULL, NULL, NULL), (5, 'Di', 'Lee', '', NULL, NULL, NULL), (-6, 'Ed', 'Lee', '', NULL, NULL, NULL);
 INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, PlaceID, Preferred, Date, Text) VALUES
   (1, 99, 5, 2, NULL, 1, NULL, NULL), (2, 98, 1, 4, NULL, 1, NULL, NULL), (3, 1, 3, 2, NULL, 1, NULL, NULL),
   (4, 3, 5, 1, NULL, 1, NULL, 'Bob /Ray/ Jr'), (5, 3, 5, 2, 1, 1, '1900', NULL), (6, 3, 5, 3, 2, 1, '1950', NULL), (7, 3, 5, 4, 1, 1, '1925', NULL),
@@ -26,7 +26,7 @@ UPDATE Person SET PreferredMediaFileID = ID - 1 WHERE ID IN (2, 3);
 UPDATE Person SET NameFactID = 79, SexFactID = 86, BirthPlaceID = 85, DeathPlaceID = 84, MarriagePlaceID = 83, DeathFactID = 87,
   MarriageFactID = 82, PreferredRelID = 81, PreferredMediaFileID = 80 WHERE ID = 5;
 INSERT INTO Relationship (ID, Person1ID, Person2ID) VALUES (10, 2, 3), (11, 3, 2), (12, 97, 96);
-INSERT INTO ChildRelationship (ID, PersonID, RelationshipID, Preferred) VALUES (1, 4, 10, 1), (2, 5, 11, 1), (3, 95, 10, 1), (4, 4, 94, 0);
+INSERT INTO ChildRelationship (ID, PersonID, RelationshipID, Preferred) VALUES (1, 4, 10, 1), (2, 5, 11, 1), (3, 95, 10, 1), (4, 4, 94, 0), (5, -6, 12, 0);
 INSERT INTO MediaFile (ID, FileName) VALUES (1, 'a.jpg'), (2, 'b.jpg');
 INSERT INTO MediaLink (ID, LinkTableID, LinkID, MediaFileID) VALUES (1, 1, 10, 1), (2, 1, 11, 2), (3, 5, 99, 1), (4, 2, 999, 1), (5, 5, 2, 93), (6, 5, 2, 1);
 INSERT INTO Note (ID, LinkTableID, LinkID, Category, NoteText) VALUES (1, 1, 10, 1, 'a'), (2, 1, 11, 2, 'b'), (-3, 5, 2, 1, 'c');
@@ -117,7 +117,9 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
                 "(SELECT ifnull(MasterSourceID, '') || ',' || ifnull((SELECT RepositoryID FROM MasterSource), '') FROM Source) || '|' || " +
                 "ifnull((SELECT PlaceID FROM Fact WHERE ID = 11), 'NULL')"));
             Assert.Equal(",,,,,,,,", Query(tree, "SELECT SexFactID, BirthPlaceID, DeathPlaceID, MarriagePlaceID, DeathFactID, MarriageFactID, PreferredRelID, PreferredMediaFileID, BirthFactID FROM Person WHERE ID = 5"));
+            // Negative IDs are flipped, and the references to them with them.
             Assert.Equal("3", Query(tree, "SELECT ID FROM Note WHERE NoteText = 'c'"));
+            Assert.Equal("6", Query(tree, "SELECT PersonID FROM ChildRelationship WHERE ID = 5"));
             Assert.Equal("[{\"Field\":\"GivenName\",\"Value\":\"x\"}],0;[{\"Field\":\"GivenName\",\"Value\":\"y\"}],1", Query(tree, "SELECT Items, ResultSetIsReady + 0 FROM DynamicFilter ORDER BY ID"));
             // Only the extended analysis resets the sort order and deletes the publication.
             Assert.Equal("FamilyName|2", Query(tree, "SELECT (SELECT StringValue FROM Setting WHERE Name = 'SortOptions') || '|' || (SELECT count(*) FROM Publication)"));
