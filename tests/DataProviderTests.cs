@@ -35,7 +35,13 @@ namespace FTM.Data.DB.SQLite.Tests
 
         private void Execute(string sql)
         {
-            _storage.ExecuteAction(connection => new SQLiteCommand(sql, connection).ExecuteNonQuery());
+            _storage.ExecuteAction(connection =>
+            {
+                using (var command = new SQLiteCommand(sql, connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+            });
         }
 
         [Fact]

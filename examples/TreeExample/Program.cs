@@ -29,16 +29,25 @@ namespace TreeExample
                 var transaction = tree.BeginTransaction(false);
                 storage.ExecuteAction(connection =>
                 {
-                    new SQLiteCommand("INSERT INTO Person (GivenName, FamilyName) VALUES ('Ada', 'Lovelace');" +
+                    using (var command = new SQLiteCommand("INSERT INTO Person (GivenName, FamilyName) VALUES ('Ada', 'Lovelace');" +
                                       "INSERT INTO Fact (LinkID, LinkTableID, FactTypeID, Preferred, Text) " +
                                       "VALUES (last_insert_rowid(), 5, 1, 1, 'Ada /Lovelace/');" +
                                       "UPDATE Person SET NameFactID = last_insert_rowid() WHERE ID = (SELECT LinkID FROM Fact WHERE ID = last_insert_rowid())",
-                                      connection).ExecuteNonQuery();
+                                      connection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
                 });
                 transaction.Commit();
 
                 long people = 0;
-                storage.ExecuteAction(connection => people = (long)new SQLiteCommand("SELECT count(*) FROM Person", connection).ExecuteScalar());
+                storage.ExecuteAction(connection =>
+                {
+                    using (var command = new SQLiteCommand("SELECT count(*) FROM Person", connection))
+                    {
+                        people = (long)command.ExecuteScalar();
+                    }
+                });
                 Console.WriteLine("Project id: " + storage.GetProjectId());
                 Console.WriteLine("People: " + people);
                 Console.WriteLine("Fixes: " + storage.CreateAnalyzer(false).Analyze());
