@@ -4,7 +4,7 @@ namespace FTM.Shared.Disposables
 {
     public static class Disposable
     {
-        public static IDisposable Empty { get; } = new EmptyDisposable();
+        public static IDisposable Empty { get; } = Create(() => { });
 
         /// <summary>
         /// An IDisposable whose Dispose runs the action.
@@ -12,13 +12,6 @@ namespace FTM.Shared.Disposables
         public static IDisposable Create(Action dispose)
         {
             return new ActionDisposable(dispose);
-        }
-
-        private class EmptyDisposable : IDisposable
-        {
-            public void Dispose()
-            {
-            }
         }
 
         private class ActionDisposable : IDisposable
