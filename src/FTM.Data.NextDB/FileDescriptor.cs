@@ -8,11 +8,8 @@ namespace FTM.Data.NextDB
         public FileDescriptor(int fileVersion, int minorVersion)
         {
             FileVersion = fileVersion;
-            MinorVersion = minorVersion;
         }
 
         public int FileVersion { get; }
-
-        public int MinorVersion { get; }
     }
 }
