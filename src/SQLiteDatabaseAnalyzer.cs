@@ -565,7 +565,7 @@ namespace FTM.Data.DB.SQLite
         peopleCount = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
         state.Records += peopleCount;
 
-        cmd.CommandText = "SELECT COUNT() FROM Person WHERE DeathDateSort1 <= 0 || BirthDateSort1 <= 0 || MarriageDateSort1 <= 0";
+        cmd.CommandText = "SELECT COUNT() FROM Person WHERE DeathDateSort1 <= 0 OR BirthDateSort1 <= 0 OR MarriageDateSort1 <= 0";
         negativeDurationsCount = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
         state.Records += negativeDurationsCount;
 				}
