@@ -3,6 +3,7 @@ using System.Data.SQLite;
 using System.IO;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.NextDB;
+using FTM.Shared.SQLite;
 
 namespace FTM.Data.DF.DataObjectProvider.Journal
 {
@@ -34,16 +35,16 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
         {
             _databaseQueue.ExecuteSync(connection =>
             {
-                Execute(connection, string.Format(CreateTables, "main."));
-                Execute(connection, "CREATE TEMP TABLE IF NOT EXISTS TreeVaultJournalSession (SyncId GUID, StartVersion TEXT); " +
+                connection.Execute(string.Format(CreateTables, "main."));
+                connection.Execute("CREATE TEMP TABLE IF NOT EXISTS TreeVaultJournalSession (SyncId GUID, StartVersion TEXT); " +
                                     "DELETE FROM temp.TreeVaultJournalSession");
-                Execute(connection, "INSERT INTO temp.TreeVaultJournalSession VALUES (@p0, @p1)", syncId, startVersion);
+                connection.Execute("INSERT INTO temp.TreeVaultJournalSession VALUES (@p0, @p1)", syncId, startVersion);
                 foreach (var dataObject in NextDbUtil.DataObjects)
                 {
                     var table = dataObject.Table.TableName;
                     foreach (var operation in Operations)
                     {
-                        Execute(connection, $"CREATE TEMP TRIGGER IF NOT EXISTS [{TriggerName(table, operation)}] AFTER {operation} ON [{table}] " +
+                        connection.Execute($"CREATE TEMP TRIGGER IF NOT EXISTS [{TriggerName(table, operation)}] AFTER {operation} ON [{table}] " +
                                             "BEGIN INSERT INTO TreeVaultJournal (SyncId, StartVersion, TableName, RecordID, Operation, ChangeDate) " +
                                             $"SELECT SyncId, StartVersion, '{table}', {(operation == "DELETE" ? "OLD" : "NEW")}.ID, '{operation}', " +
                                             "strftime('%s', 'now') FROM TreeVaultJournalSession; END");
@@ -59,7 +60,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
                 foreach (var dataObject in NextDbUtil.DataObjects)
                 {
                     foreach (var operation in Operations)
-                        Execute(connection, $"DROP TRIGGER IF EXISTS temp.[{TriggerName(dataObject.Table.TableName, operation)}]");
+                        connection.Execute($"DROP TRIGGER IF EXISTS temp.[{TriggerName(dataObject.Table.TableName, operation)}]");
                 }
             });
         }
@@ -81,8 +82,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
             {
                 if (HasJournal(connection))
                 {
-                    using (var command = new SQLiteCommand($"SELECT count(*) FROM main.{JournalTable}", connection))
-                        count = Convert.ToInt64(command.ExecuteScalar());
+                    count = Convert.ToInt64(connection.Scalar($"SELECT count(*) FROM main.{JournalTable}"));
                 }
             });
             return count;
@@ -96,30 +96,26 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
             File.Delete(filename);
             _databaseQueue.ExecuteSync(connection =>
             {
-                Execute(connection, "ATTACH DATABASE @p0 AS syncdb", filename);
+                connection.Execute("ATTACH DATABASE @p0 AS syncdb", filename);
                 try
                 {
-                    Execute(connection, string.Format(CreateTables, "syncdb."));
+                    connection.Execute(string.Format(CreateTables, "syncdb."));
                     if (HasJournal(connection))
                     {
-                        Execute(connection, "INSERT INTO syncdb.TreeVaultJournal SELECT * FROM main.TreeVaultJournal; " +
+                        connection.Execute("INSERT INTO syncdb.TreeVaultJournal SELECT * FROM main.TreeVaultJournal; " +
                                             "INSERT INTO syncdb.TreeVaultJournalInfo SELECT * FROM main.TreeVaultJournalInfo");
                     }
                 }
                 finally
                 {
-                    Execute(connection, "DETACH DATABASE syncdb");
+                    connection.Execute("DETACH DATABASE syncdb");
                 }
             });
         }
 
         internal static bool HasJournal(SQLiteConnection connection)
         {
-            using (var command = new SQLiteCommand("SELECT count(*) FROM main.sqlite_master WHERE type = 'table' AND name = @p0", connection))
-            {
-                command.Parameters.AddWithValue("@p0", JournalTable);
-                return Convert.ToInt64(command.ExecuteScalar()) > 0;
-            }
+            return Convert.ToInt64(connection.Scalar("SELECT count(*) FROM main.sqlite_master WHERE type = 'table' AND name = @p0", JournalTable)) > 0;
         }
 
         private static string TriggerName(string table, string operation)
@@ -131,19 +127,9 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
         {
             _databaseQueue.ExecuteSync(connection =>
             {
-                Execute(connection, string.Format(CreateTables, "main."));
-                Execute(connection, "INSERT OR REPLACE INTO main.TreeVaultJournalInfo (Name, Value) VALUES (@p0, @p1)", name, value);
+                connection.Execute(string.Format(CreateTables, "main."));
+                connection.Execute("INSERT OR REPLACE INTO main.TreeVaultJournalInfo (Name, Value) VALUES (@p0, @p1)", name, value);
             });
-        }
-
-        private static void Execute(SQLiteConnection connection, string sql, params object[] values)
-        {
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                for (var i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                command.ExecuteNonQuery();
-            }
         }
     }
 }

@@ -10,6 +10,7 @@ using FTM.Data.NextDB;
 using FTM.Data.NextDB.Objects;
 using FTM.Shared.Disposables;
 using FTM.Shared.Logging;
+using FTM.Shared.SQLite;
 
 namespace FTM.Data.DF.SQLiteImpl
 {
@@ -153,7 +154,7 @@ namespace FTM.Data.DF.SQLiteImpl
                     if (progress != null)
                     {
                         // About a hundred steps, so that each step is a percent.
-                        pages = Math.Max(1, Convert.ToInt32(Scalar(connection, "PRAGMA page_count")) / 100);
+                        pages = Math.Max(1, Convert.ToInt32(connection.Scalar("PRAGMA page_count")) / 100);
                         callback = (source, sourceName, target, targetName, stepPages, remainingPages, totalPages, retry) =>
                             progress(100 * (totalPages - remainingPages) / totalPages);
                     }
@@ -244,7 +245,7 @@ namespace FTM.Data.DF.SQLiteImpl
                 connection.Open();
                 if (!IsReadOnly && !_dontCheckExclusiveAccess)
                 {
-                    Execute(connection, "PRAGMA main.locking_mode = EXCLUSIVE; BEGIN EXCLUSIVE; COMMIT");
+                    connection.Execute("PRAGMA main.locking_mode = EXCLUSIVE; BEGIN EXCLUSIVE; COMMIT");
                 }
             }
             catch
@@ -263,29 +264,13 @@ namespace FTM.Data.DF.SQLiteImpl
         private object Scalar(string sql)
         {
             object result = null;
-            _queue.Execute(connection => result = Scalar(connection, sql));
+            _queue.Execute(connection => result = connection.Scalar(sql));
             return result;
-        }
-
-        private static object Scalar(SQLiteConnection connection, string sql)
-        {
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                return command.ExecuteScalar();
-            }
         }
 
         private void Execute(string sql)
         {
-            _queue.Execute(connection => Execute(connection, sql));
-        }
-
-        private static void Execute(SQLiteConnection connection, string sql)
-        {
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                command.ExecuteNonQuery();
-            }
+            _queue.Execute(connection => connection.Execute(sql));
         }
     }
 }

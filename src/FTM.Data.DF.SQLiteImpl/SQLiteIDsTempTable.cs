@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using FTM.Shared.SQLite;
 
 namespace FTM.Data.DF.SQLiteImpl
 {
@@ -51,13 +52,7 @@ namespace FTM.Data.DF.SQLiteImpl
 
         private void Execute(string sql)
         {
-            _queue.ExecuteSync(connection =>
-            {
-                using (var cmd = new SQLiteCommand(sql, connection))
-                {
-                    cmd.ExecuteNonQuery();
-                }
-            });
+            _queue.ExecuteSync(connection => connection.Execute(sql));
         }
     }
 }

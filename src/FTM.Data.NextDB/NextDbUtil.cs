@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using FTM.Data.NextDB.Objects;
+using FTM.Shared.SQLite;
 
 namespace FTM.Data.NextDB
 {
@@ -69,7 +70,7 @@ namespace FTM.Data.NextDB
                 {
                     foreach (var pragma in new[] { "page_size", "user_version" })
                     {
-                        Execute(target, "PRAGMA " + pragma + " = " + Convert.ToInt64(Execute(damaged, "PRAGMA " + pragma)));
+                        target.Execute("PRAGMA " + pragma + " = " + Convert.ToInt64(damaged.Scalar("PRAGMA " + pragma)));
                     }
                     var schema = new List<(string type, string name, string sql)>();
                     using (var cmd = new SQLiteCommand("SELECT type, name, sql FROM sqlite_master WHERE sql IS NOT NULL", damaged))
@@ -81,21 +82,21 @@ namespace FTM.Data.NextDB
                         }
                     }
                     // Rows go in before the indexes and triggers, with no foreign key at work.
-                    Execute(target, "PRAGMA foreign_keys = OFF");
+                    target.Execute("PRAGMA foreign_keys = OFF");
                     var tables = schema.Where(o => o.type == "table" && !o.name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase)).ToList();
-                    tables.ForEach(o => Execute(target, o.sql));
+                    tables.ForEach(o => target.Execute(o.sql));
                     tables.ForEach(o => CopyReadableRows(damaged, target, o.name));
                     if (schema.Any(o => o.name == "sqlite_sequence"))
                     {
-                        Execute(target, "DELETE FROM sqlite_sequence");
+                        target.Execute("DELETE FROM sqlite_sequence");
                         CopyReadableRows(damaged, target, "sqlite_sequence");
                     }
-                    schema.Where(o => o.type != "table").ToList().ForEach(o => Execute(target, o.sql));
+                    schema.Where(o => o.type != "table").ToList().ForEach(o => target.Execute(o.sql));
                     target.BackupDatabase(damaged, "main", "main", -1, null, 0);
                 }
                 using (var check = OpenFile(fileName, password))
                 {
-                    return "ok".Equals(Execute(check, "PRAGMA quick_check"));
+                    return "ok".Equals(check.Scalar("PRAGMA quick_check"));
                 }
             }
             catch (SQLiteException)
@@ -116,14 +117,6 @@ namespace FTM.Data.NextDB
                 builder.Password = password;
             }
             return new SQLiteConnection(builder.ConnectionString).OpenAndReturn();
-        }
-
-        private static object Execute(SQLiteConnection connection, string sql)
-        {
-            using (var cmd = new SQLiteCommand(sql, connection))
-            {
-                return cmd.ExecuteScalar();
-            }
         }
 
         /// <summary>
