@@ -28,9 +28,15 @@ namespace FTM.Data.DB.SQLite.Tests
             tree.StartTreeVaultJournaling(Guid.NewGuid(), "v1");
             tree.ExecuteAction(connection => SqlFunctionTests.Scalar(connection, Changes));
             Assert.Equal((new FileInfo(file).Length, 3L), tree.GetTreeSizeInfo());
+            // Journaling that is on comes back with a reopened connection, and not once finished.
+            tree.TemporaryCloseConnection();
+            tree.OpenTemporaryClosedConnection();
+            Scalar(tree, "INSERT INTO Tag (ID, Name) VALUES (907, 'd')");
             tree.FinishTreeVaultJournaling();
+            tree.TemporaryCloseConnection();
+            tree.OpenTemporaryClosedConnection();
             Scalar(tree, "INSERT INTO Tag (ID, Name) VALUES (906, 'c')");
-            Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
+            Assert.Equal(4L, tree.GetTreeSizeInfo().TotalSize);
             tree.SetInitialMergedToTreeVaultVersion("v0");
             tree.SetInitialTreeVaultForkId("fork");
 
@@ -41,14 +47,15 @@ namespace FTM.Data.DB.SQLite.Tests
             using (var sync = new SQLiteConnection("Data Source=" + copy))
             {
                 sync.Open();
-                Assert.Equal("Tag 905 INSERT v1,Tag 905 UPDATE v1,Tag 905 DELETE v1", SqlFunctionTests.Scalar(sync, Rows));
+                Assert.Equal("Tag 905 INSERT v1,Tag 905 UPDATE v1,Tag 905 DELETE v1,Tag 907 INSERT v1", SqlFunctionTests.Scalar(sync, Rows));
+                Assert.Equal(1L, SqlFunctionTests.Scalar(sync, "SELECT count(DISTINCT SyncId) FROM TreeVaultJournal"));
             }
 
             tree.Close();
             tree = Tree(file, inMemory);
             tree.Open();
             Assert.Equal("fork,v0", Scalar(tree, "SELECT group_concat(Value) FROM (SELECT Value FROM TreeVaultJournalInfo ORDER BY Name DESC)"));
-            Assert.Equal(3L, tree.GetTreeSizeInfo().TotalSize);
+            Assert.Equal(4L, tree.GetTreeSizeInfo().TotalSize);
             tree.Close();
         }
 

@@ -26,6 +26,9 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
 
         private readonly IDatabaseQueue _databaseQueue;
 
+        // The session that is on, kept so that a reopened connection journals again.
+        private Tuple<Guid, string> _session;
+
         public SQLiteJournalProvider(IDatabaseQueue databaseQueue)
         {
             _databaseQueue = databaseQueue;
@@ -33,6 +36,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
 
         public void StartJournaling(Guid syncId, string startVersion)
         {
+            _session = Tuple.Create(syncId, startVersion);
             _databaseQueue.ExecuteSync(connection =>
             {
                 connection.Execute(string.Format(CreateTables, "main."));
@@ -53,8 +57,18 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
             });
         }
 
+        /// <summary>
+        /// Puts the triggers of the session that is on onto a new connection.
+        /// </summary>
+        internal void ResumeJournaling()
+        {
+            if (_session != null)
+                StartJournaling(_session.Item1, _session.Item2);
+        }
+
         public void FinishJournaling()
         {
+            _session = null;
             _databaseQueue.ExecuteSync(connection =>
             {
                 foreach (var dataObject in NextDbUtil.DataObjects)

@@ -178,6 +178,7 @@ namespace FTM.Data.DF.SQLiteImpl
         public void OpenTemporaryClosedConnection()
         {
             _queue.Execute(connection => _queue.Connection = connection ?? OpenConnection());
+            _journal.ResumeJournaling();
         }
 
         /// <summary>
