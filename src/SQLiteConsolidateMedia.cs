@@ -70,65 +70,72 @@ namespace FTM.Data.DB.SQLite
         {
             if (Open(fileName))
             {
-                // Set only after the database opens, because MediaDirectory is derived from it.
-                _fileName = fileName;
-                // Reset on each run, so it lists only the files copied by this run.
-                _movedFileNames = new List<string>();
-                if (!Directory.Exists(MediaDirectory))
+                // A failing copy still closes the connection, so the tree file is not left locked.
+                try
                 {
-                    Directory.CreateDirectory(MediaDirectory);
-                }
-                // The trailing backslash makes GetDirectoryName return the media folder itself,
-                // used below to spot files already in place.
-                string targetDir = Path.GetDirectoryName(MediaDirectory);
-                using (SQLiteCommand command = _connection.CreateCommand())
-                {
-                    command.CommandText = "SELECT ID, FileName FROM MediaFile";
-                    using (SQLiteCommand updateCommand = _connection.CreateCommand())
+                    // Set only after the database opens, because MediaDirectory is derived from it.
+                    _fileName = fileName;
+                    // Reset on each run, so it lists only the files copied by this run.
+                    _movedFileNames = new List<string>();
+                    if (!Directory.Exists(MediaDirectory))
                     {
-                        updateCommand.CommandText = "UPDATE MediaFile SET FileName = @fn WHERE ID = @id";
-                        updateCommand.Parameters.Add("@fn", DbType.String);
-                        updateCommand.Parameters.Add("@id", DbType.Int32);
-                        using (SQLiteDataReader reader = command.ExecuteReader())
+                        Directory.CreateDirectory(MediaDirectory);
+                    }
+                    // The trailing backslash makes GetDirectoryName return the media folder itself,
+                    // used below to spot files already in place.
+                    string targetDir = Path.GetDirectoryName(MediaDirectory);
+                    using (SQLiteCommand command = _connection.CreateCommand())
+                    {
+                        command.CommandText = "SELECT ID, FileName FROM MediaFile";
+                        using (SQLiteCommand updateCommand = _connection.CreateCommand())
                         {
-                            while (reader.Read())
+                            updateCommand.CommandText = "UPDATE MediaFile SET FileName = @fn WHERE ID = @id";
+                            updateCommand.Parameters.Add("@fn", DbType.String);
+                            updateCommand.Parameters.Add("@id", DbType.Int32);
+                            using (SQLiteDataReader reader = command.ExecuteReader())
                             {
-                                int id = reader.GetInt32(0);
-                                string fileName1 = reader.GetString(1);
-                                // Rows with an empty name, a path already starting with "~\", or a
-                                // file not on disk are left unchanged.
-                                if (string.IsNullOrEmpty(fileName1)) continue;
-                                if (fileName1.IndexOf("~\\").Equals(0)) continue; // Already relative to the media folder
-                                if (!File.Exists(fileName1)) continue;
-                                string newFile = fileName1;
-                                // Files already directly in the media folder (compared
-                                // case-insensitively) are not copied; only their stored path is
-                                // rewritten.
-                                if (string.IsNullOrEmpty(Path.GetDirectoryName(fileName1)) || !Path.GetDirectoryName(fileName1).Equals(targetDir, StringComparison.InvariantCultureIgnoreCase))
+                                while (reader.Read())
                                 {
-                                    newFile = MediaDirectory + Path.GetFileName(fileName1);
-                                    // Name clashes get a numbered prefix: a second "photo.jpg"
-                                    // becomes "1-photo.jpg", then "2-photo.jpg".
-                                    int counter = 0;
-                                    while (File.Exists(newFile))
+                                    int id = reader.GetInt32(0);
+                                    string fileName1 = reader.GetString(1);
+                                    // Rows with an empty name, a path already starting with "~\", or a
+                                    // file not on disk are left unchanged.
+                                    if (string.IsNullOrEmpty(fileName1)) continue;
+                                    if (fileName1.IndexOf("~\\").Equals(0)) continue; // Already relative to the media folder
+                                    if (!File.Exists(fileName1)) continue;
+                                    string newFile = fileName1;
+                                    // Files already directly in the media folder (compared
+                                    // case-insensitively) are not copied; only their stored path is
+                                    // rewritten.
+                                    if (string.IsNullOrEmpty(Path.GetDirectoryName(fileName1)) || !Path.GetDirectoryName(fileName1).Equals(targetDir, StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        newFile = MediaDirectory + ++counter + "-" + Path.GetFileName(fileName1);
+                                        newFile = MediaDirectory + Path.GetFileName(fileName1);
+                                        // Name clashes get a numbered prefix: a second "photo.jpg"
+                                        // becomes "1-photo.jpg", then "2-photo.jpg".
+                                        int counter = 0;
+                                        while (File.Exists(newFile))
+                                        {
+                                            newFile = MediaDirectory + ++counter + "-" + Path.GetFileName(fileName1);
+                                        }
+                                        _movedFileNames.Add(newFile);
+                                        // The source is copied, not moved, so the original file stays
+                                        // where it was.
+                                        File.Copy(fileName1, newFile);
                                     }
-                                    _movedFileNames.Add(newFile);
-                                    // The source is copied, not moved, so the original file stays
-                                    // where it was.
-                                    File.Copy(fileName1, newFile);
+                                    // The stored name becomes relative to the media folder, for
+                                    // example "~\photo.jpg".
+                                    updateCommand.Parameters[0].Value = "~\\" + Path.GetFileName(newFile);
+                                    updateCommand.Parameters[1].Value = id;
+                                    updateCommand.ExecuteNonQuery();
                                 }
-                                // The stored name becomes relative to the media folder, for
-                                // example "~\photo.jpg".
-                                updateCommand.Parameters[0].Value = "~\\" + Path.GetFileName(newFile);
-                                updateCommand.Parameters[1].Value = id;
-                                updateCommand.ExecuteNonQuery();
                             }
                         }
                     }
                 }
-                Close();
+                finally
+                {
+                    Close();
+                }
             }
         }
 

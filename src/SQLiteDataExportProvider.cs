@@ -220,7 +220,8 @@ namespace FTM.Data.DB.SQLite
                             }
                         }
 
-                        if (changeFilePath)
+                        // A file that is not on disk has no entry, and its record keeps its path.
+                        if (changeFilePath && entryPath != null)
                         {
                             dicUpdateFilename.Add(id, "~\\" + entryPath);
                         }

@@ -81,6 +81,9 @@ namespace FTM.Data.DB.SQLite
 			{
       _dbQueue.ExecuteSync((connection) =>
                            {
+                           // The passes' own transactions nest as savepoints, so that their
+                           // rollback leaves the outer transaction and the earlier passes.
+                           connection.Flags |= SQLiteConnectionFlags.AllowNestedTransactions;
                            using (SQLiteTransaction transaction = connection.BeginTransaction())
                             {
                             try
@@ -147,7 +150,8 @@ namespace FTM.Data.DB.SQLite
 
 		/// <summary>
 		/// Runs the analysis once. On an SQLite corruption error it tries to repair the file and
-		/// runs once more. Errors in the second run are not caught here.
+		/// runs once more; a file it cannot repair rethrows the error. Errors in the second run are
+		/// not caught here.
 		/// </summary>
 		public long Analyze()
 			{
@@ -173,6 +177,11 @@ namespace FTM.Data.DB.SQLite
           if (NextDbUtil.FixFile(_fileName, NextDbUtil.GetB(7)))
 						{
 						total = AnalyzeImplementation();
+						}
+					else
+						{
+						// The file could not be repaired: the corruption error stands.
+						throw;
 						}
 					}
 				else
@@ -534,6 +543,7 @@ namespace FTM.Data.DB.SQLite
       state.Action = DbResources.AnalyzePeopleProgress;
       long peopleCount = 0;
       long negativeDurationsCount = 0;
+      long changes;
 			using (SQLiteCommand cmd = connection.CreateCommand())
 				{
 				cmd.CommandText = "SELECT COUNT(*) FROM Person";
@@ -549,16 +559,16 @@ namespace FTM.Data.DB.SQLite
 				cmd.CommandText = "SELECT COUNT(*) FROM Person WHERE MarriagePlaceID NOT IN (SELECT ID FROM Place)";
 				state.Records += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
 
-        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 1 WHERE SexFactID IS NULL";
+        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 48 WHERE SexFactID IS NULL";
 				state.Records += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L) * 2;
 				
-        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 1 WHERE BirthFactID IS NULL";
+        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 2 WHERE BirthFactID IS NULL";
 				state.Records += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L) * 2;
 				
-        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 1 WHERE DeathFactID IS NULL";
+        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 3 WHERE DeathFactID IS NULL";
 				state.Records += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L) * 2;
 				
-        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 1 WHERE MarriageFactID IS NULL";
+        cmd.CommandText = "SELECT COUNT(p.ID) FROM Person p JOIN Fact f ON f.LinkID = p.ID AND f.LinkTableID = 5 AND f.FactTypeID = 4 WHERE MarriageFactID IS NULL";
 				state.Records += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L) * 2;
 
         cmd.CommandText = "SELECT COUNT() FROM Person";
@@ -580,21 +590,24 @@ namespace FTM.Data.DB.SQLite
           cmd.CommandText = "UPDATE Person Set BirthFactID = NULL WHERE BirthFactID NOT IN (SELECT ID FROM Fact);";
           cmd.ExecuteNonQuery(state.CancellationToken);
           
-				  // "SELECT changes()" returns the number of rows the UPDATE matched, and that
+				  // "SELECT changes()" returns the number of rows the UPDATE changed, and that
 				  // number is added to both Fixed and Pos. The factID reset just before must run
 				  // first, so that people whose fact has vanished are cleared too.
-				  cmd.CommandText = "UPDATE Person SET BirthDate = NULL, BirthPlace = NULL, BirthPlaceID = NULL WHERE BirthFactID IS NULL; SELECT changes();";
-				  state.Pos += state.Fixed += (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  cmd.CommandText = "UPDATE Person SET BirthDate = NULL, BirthPlace = NULL, BirthPlaceID = NULL WHERE BirthFactID IS NULL AND (BirthDate IS NOT NULL OR BirthPlace IS NOT NULL OR BirthPlaceID IS NOT NULL); SELECT changes();";
+				  state.Pos += changes = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  state.Fixed += changes;
           if(state.Cancelling) return;
           cmd.CommandText = "UPDATE Person Set DeathFactID = NULL WHERE DeathFactID NOT IN (SELECT ID FROM Fact);";
           cmd.ExecuteNonQuery(state.CancellationToken);
-				  cmd.CommandText = "UPDATE Person SET DeathDate = NULL, DeathPlace = NULL, DeathPlaceID = NULL WHERE DeathFactID IS NULL; SELECT changes();";
-				  state.Pos += state.Fixed +=  (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  cmd.CommandText = "UPDATE Person SET DeathDate = NULL, DeathPlace = NULL, DeathPlaceID = NULL WHERE DeathFactID IS NULL AND (DeathDate IS NOT NULL OR DeathPlace IS NOT NULL OR DeathPlaceID IS NOT NULL); SELECT changes();";
+				  state.Pos += changes = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  state.Fixed += changes;
           if(state.Cancelling) return;
           cmd.CommandText = "UPDATE Person Set MarriageFactID = NULL WHERE MarriageFactID NOT IN (SELECT ID FROM Fact);";
           cmd.ExecuteNonQuery(state.CancellationToken);
-				  cmd.CommandText = "UPDATE Person SET MarriageDate = NULL, MarriagePlace = NULL WHERE MarriageFactID IS NULL; SELECT changes();";
-				  state.Pos += state.Fixed +=  (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  cmd.CommandText = "UPDATE Person SET MarriageDate = NULL, MarriagePlace = NULL WHERE MarriageFactID IS NULL AND (MarriageDate IS NOT NULL OR MarriagePlace IS NOT NULL); SELECT changes();";
+				  state.Pos += changes = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+				  state.Fixed += changes;
           }
         catch(Exception)
           {
@@ -2381,7 +2394,7 @@ namespace FTM.Data.DB.SQLite
           {
           try
             {
-            cmd.CommandText = Resources.FixNotes;
+            cmd.CommandText = Resources.FixConstraints;
             cmd.ExecuteNonQuery(state.CancellationToken);
                         state.Pos ++;
 

@@ -37,16 +37,16 @@ namespace FTM.Data.DB.SQLite
 
         public override bool IsOpen
         {
-            // Tracks only the file-backed manager. When saving into the file is off, Open releases
-            // that manager, so this reads false while the in-memory copy is still in use.
-            get { return _sqlDBManager != null; }
+            // Either manager counts: when saving into the file is off, Open releases the file-backed
+            // one and only the in-memory copy is in use.
+            get { return _sqlDBManager != null || _inMemorySqlDBManager != null; }
         }
 
         public bool Open(bool dontCheckExclusiveAccess)
         {
             try
             {
-                if (_sqlDBManager == null)
+                if (!IsOpen)
                 {
                     if (!_useInSingleThread)
                     {

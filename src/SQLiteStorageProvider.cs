@@ -341,6 +341,8 @@ namespace FTM.Data.DB.SQLite
                 return false;
             }
             IsReadOnly = (File.GetAttributes(FileName) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
+            // A connection still held keeps its exclusive lock, so it is closed first.
+            Close();
             _connection = CreateConnection(FileName, true);
             Open();
 

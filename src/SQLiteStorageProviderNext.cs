@@ -566,7 +566,7 @@ namespace FTM.Data.DB.SQLite
         public IFtmFileDatabase FullBackupTo(string fileName, Func<int, bool> progreccCallBack = null)
         {
             // The destination must be in an existing directory.
-            if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(fileName))))
                 throw new DirectoryNotFoundException();
 
             try

@@ -91,7 +91,8 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
             var percents = new List<int>();
             analyzer.ProgressChanged += (sender, e) => percents.Add(e.ProgressPercentage);
 
-            Assert.True(analyzer.Analyze() >= 5);
+            // Each repaired row counts once, and rows that were already right do not count.
+            Assert.Equal(4, analyzer.Analyze());
             Assert.Contains(100, percents);
             Assert.Equal("ok", Query(tree, "PRAGMA quick_check"));
             Assert.Equal("", Query(tree, "PRAGMA foreign_key_check"));
@@ -155,24 +156,45 @@ INSERT INTO DynamicFilter (ID, Name, Items, ResultSetIsReady) VALUES
         }
 
         [Fact]
+        public void AScriptThatFailsIsUndoneAloneAndTheOtherPassesStay()
+        {
+            // The trigger makes the note script fail; the negative note ID and the stale death date
+            // are fixed all the same.
+            var tree = DamagedTree("CREATE TRIGGER KeepNotes BEFORE DELETE ON Note BEGIN SELECT RAISE(ABORT, 'kept'); END;" +
+                "INSERT INTO Note (ID, LinkTableID, LinkID, Category, NoteText) VALUES (-3, 5, 1, 1, 'c'), (4, 5, 1, 1, NULL); UPDATE Person SET DeathDate = 'x' WHERE ID = 1;");
+
+            Assert.Equal(1, tree.CreateAnalyzer(false).Analyze());
+            Assert.Equal("3,4|", Query(tree, "SELECT (SELECT group_concat(ID) FROM Note) || '|' || ifnull((SELECT DeathDate FROM Person WHERE ID = 1), '')"));
+        }
+
+        [Fact]
         public void AnalyzeRebuildsACorruptFileAndRunsAgain()
         {
             var tree = DamagedTree("INSERT INTO Fact (ID, LinkID, LinkTableID, FactTypeID, Preferred, Text) VALUES (1, 99, 5, 2, 1, NULL), (2, 1, 5, 1, 1, 'Al /Bo/');");
-            var page = long.Parse(Query(tree, "SELECT rootpage FROM sqlite_master WHERE name = 'FactTypeIndex'"));
-            var size = int.Parse(Query(tree, "PRAGMA page_size"));
-            tree.Close();
-            // Garbage over the index's page: reading it gives SQLITE_CORRUPT; the tables are whole.
-            using (var file = new FileStream(tree.FileName, FileMode.Open, FileAccess.Write))
+            void Garble()
             {
-                file.Position = (page - 1) * size;
-                file.Write(Enumerable.Repeat((byte)0xFF, size).ToArray(), 0, size);
+                var page = long.Parse(Query(tree, "SELECT rootpage FROM sqlite_master WHERE name = 'FactTypeIndex'"));
+                var size = int.Parse(Query(tree, "PRAGMA page_size"));
+                tree.Close();
+                // Garbage over the index's page: reading it gives SQLITE_CORRUPT; the tables are whole.
+                using (var file = new FileStream(tree.FileName, FileMode.Open, FileAccess.Write))
+                {
+                    file.Position = (page - 1) * size;
+                    file.Write(Enumerable.Repeat((byte)0xFF, size).ToArray(), 0, size);
+                }
+                tree.OpenForAnalyze();
             }
-            tree.OpenForAnalyze();
+            Garble();
 
             Assert.True(tree.CreateAnalyzer(false).Analyze() > 0);
             Assert.Equal("ok", Query(tree, "PRAGMA quick_check"));
             Assert.Equal("2,Al /Bo/,Al", Query(tree, "SELECT f.ID, f.Text, p.GivenName FROM Fact f JOIN Person p ON p.NameFactID = f.ID"));
             Assert.Equal("20160317", Query(tree, "PRAGMA user_version"));
+
+            // The rebuild can't make a full-text table's own tables twice: the corruption error stands.
+            Query(tree, "CREATE VIRTUAL TABLE Search USING fts4(Text)");
+            Garble();
+            Assert.Equal(SQLiteErrorCode.Corrupt, Assert.Throws<SQLiteException>(() => tree.CreateAnalyzer(false).Analyze()).ResultCode);
         }
     }
 }

@@ -133,9 +133,9 @@ namespace FTM.Data.DB.SQLite.Tests
             string x = NewFile(Path.Combine("x", "photo.jpg"), "X");
             string y = NewFile(Path.Combine("y", "photo.jpg"), "Y");
             string backup = NewFile(Path.Combine("x", MediaBackuper.BackupDirectoryRelativeToMediaDirectory, "photo_2.jpg"), "XB");
-            Sql("INSERT INTO MediaFile (ID, FileName, WID) VALUES (1, '~\\rel.jpg', NULL), (2, @p0, 77), (3, @p1, NULL), (4, NULL, NULL);" +
+            Sql("INSERT INTO MediaFile (ID, FileName, WID) VALUES (1, '~\\rel.jpg', NULL), (2, @p0, 77), (3, @p1, NULL), (4, NULL, NULL), (5, @p2, NULL);" +
                 "INSERT INTO Person (ID, PreferredMediaFileID, PreferredMediaFileCrop) VALUES (2, 2, '0,0,9,9'), (3, 3, '')",
-                "\0  " + x + " ", y);
+                "\0  " + x + " ", y, Path.Combine(_dir, "gone.jpg"));
             string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "local"));
             try
@@ -167,6 +167,8 @@ namespace FTM.Data.DB.SQLite.Tests
             Assert.Equal("~\\rel.jpg", Sql("SELECT FileName FROM MediaFile WHERE ID = 1"));
             Assert.Equal("~\\photo.jpg", Sql("SELECT FileName FROM MediaFile WHERE ID = 2"));
             Assert.Equal("~\\1-photo.jpg", Sql("SELECT FileName FROM MediaFile WHERE ID = 3"));
+            // A file that is not on disk keeps its path.
+            Assert.Equal(Path.Combine(_dir, "gone.jpg"), Sql("SELECT FileName FROM MediaFile WHERE ID = 5"));
         }
     }
 }

@@ -108,6 +108,8 @@ namespace FTM.Data.DB.SQLite.Tests
             var file = Path.Combine(_dir, "tree.ftm");
             IFtmFileDatabase storage = new SQLiteStorageProvider(file);
             Assert.True(storage.Create());
+            // Opening after Create takes over the file from the connection that Create left open.
+            Assert.True(storage.Open());
             var projectId = storage.GetProjectId();
             storage.IndexTables();
             Assert.True(((ICompactible)storage).CompactLite());

@@ -58,6 +58,10 @@ namespace FTM.Data.DB.SQLite.Tests
             var fast = _factory.CreateReadonlyFastStorageProvider(file);
             Assert.True(fast.Open());
             Scalar(fast, "INSERT INTO Person (ID) VALUES (3)");
+            // The fast copy is open: asking for the project id or opening it again keeps its work.
+            Assert.True(fast.IsOpen);
+            Assert.NotEqual(Guid.Empty, fast.GetProjectId());
+            Assert.True(fast.Open());
             // The fast copy has let go of the file.
             var storage = _factory.CreateStorageProvider(file);
             Assert.True(storage.Open());
