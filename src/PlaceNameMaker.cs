@@ -12,7 +12,7 @@ namespace FTM.Data.DB.SQLite
     [SQLiteFunction (Name = "FTM_PLACENAMEKEY", FuncType = FunctionType.Scalar, Arguments = 1)]
     public class PlaceNameMaker: SQLiteFunction
     {
-        #region ISQLiteQueryFunction Members
+        #region SQLiteFunction Members
 
         public override object Invoke(object[] args)
         {

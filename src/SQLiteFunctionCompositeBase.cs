@@ -8,7 +8,7 @@ namespace FTM.Data.DB.SQLite
     /// </summary>
     public class SQLiteFunctionCompositeBase: SQLiteFunction
     {
-        #region SQLiteQueryFunction Members
+        #region SQLiteFunction Members
 
         public override object Invoke(object[] args)
         {
@@ -32,8 +32,6 @@ namespace FTM.Data.DB.SQLite
             long res;
             if ((parts.Length > itemIndex) && long.TryParse(parts[itemIndex], out res))
                 result = res;
-            if (result == null)
-                return null;
             return result;
         }
 

@@ -29,7 +29,7 @@ namespace FTM.Data.DB.SQLite
             // The owner id is the fourth underscore-separated part. Unlike the other sync
             // functions, a missing or non-numeric part yields NULL rather than 0.
             result = GetItemFromComposite(argsVal, 3);
-            return result == null ? null : result;
+            return result;
         }
 
         #endregion
