@@ -269,9 +269,7 @@ namespace FTM.Data.DB.SQLite
       {
       if(!_state.Cancelling && ProgressChanged != null)
         {
-        int progress = 0;
-
-        progress = (int)((((float)state.Pos) / ((float)state.Records)) * 100f);
+        int progress = (int)((((float)state.Pos) / ((float)state.Records)) * 100f);
 
         ProgressChanged(this, new ProgressChangedEventArgs(progress, state));
         }
@@ -542,7 +540,7 @@ namespace FTM.Data.DB.SQLite
       state.Pos = 0;
       state.Action = DbResources.AnalyzePeopleProgress;
       long peopleCount = 0;
-      long negativeDurationsCount = 0;
+      long negativeOrZeroDateSortCount = 0;
       long changes;
 			using (SQLiteCommand cmd = connection.CreateCommand())
 				{
@@ -576,8 +574,8 @@ namespace FTM.Data.DB.SQLite
         state.Records += peopleCount;
 
         cmd.CommandText = "SELECT COUNT() FROM Person WHERE DeathDateSort1 <= 0 OR BirthDateSort1 <= 0 OR MarriageDateSort1 <= 0";
-        negativeDurationsCount = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
-        state.Records += negativeDurationsCount;
+        negativeOrZeroDateSortCount = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
+        state.Records += negativeOrZeroDateSortCount;
 				}
 
 			using (SQLiteCommand cmd = connection.CreateCommand())
@@ -864,7 +862,7 @@ namespace FTM.Data.DB.SQLite
         {
         cmd.CommandText = Resources.FixNegativeOrZeroValuesInPeopleDateSort;
         cmd.ExecuteNonQuery(state.CancellationToken);
-        state.Pos += negativeDurationsCount;
+        state.Pos += negativeOrZeroDateSortCount;
         }
         
 			using (SQLiteCommand cmd = connection.CreateCommand())
@@ -1065,19 +1063,18 @@ namespace FTM.Data.DB.SQLite
 				state.Records = (long)(cmd.ExecuteScalar(state.CancellationToken) ?? 0L);
         }
 
-			List<long> setCrPrefAsPref = new List<long>();
+			List<long> crsToSetPreferred = new List<long>();
 
 			using (SQLiteCommand cmd = connection.CreateCommand())
 				{
 				cmd.CommandText = "SELECT ID, PersonID, Preferred FROM ChildRelationship ORDER BY PersonID, ID DESC";
 				using (SQLiteDataReader reader = cmd.ExecuteReader(state.CancellationToken))
 					{
-					long lastId = 0;
 				 	long lastPersonId = 0;
 					// Starts as true so that no entry is added before the first person's group has
 					// been read.
 					bool sawPreferred = true;
-					long lastCrIDWithPref = 0;
+					long lastCrId = 0;
           
 					while (reader.Read())
 						{
@@ -1086,21 +1083,21 @@ namespace FTM.Data.DB.SQLite
 						long personId = reader.GetInt64(1);
 						bool preferred = reader.GetBoolean(2);
 
-						// A change of person closes the previous group. lastCrIDWithPref still
+						// A change of person closes the previous group. lastCrId still
 						// holds that group's last row, which is its lowest ID.
-						if (personId != lastId)
+						if (personId != lastPersonId)
 							{
 							if (!sawPreferred)
 								{
-                setCrPrefAsPref.Add(lastCrIDWithPref);
-                TraceSources.Default.TraceInformation("Setting ChildRelationship({0}) as preferred", lastCrIDWithPref);
+                crsToSetPreferred.Add(lastCrId);
+                TraceSources.Default.TraceInformation("Setting ChildRelationship({0}) as preferred", lastCrId);
 								}
 
 							sawPreferred = false;
 							}
               
-            lastCrIDWithPref = id;
-            lastId = personId;
+            lastCrId = id;
+            lastPersonId = personId;
             sawPreferred = sawPreferred || preferred;
             state.Pos++;
             OnProgressChanged(state);
@@ -1109,17 +1106,17 @@ namespace FTM.Data.DB.SQLite
 					// The final group has no following row to close it, so it is checked here.
 					if (!sawPreferred)
 						{
-            setCrPrefAsPref.Add(lastCrIDWithPref);
-            TraceSources.Default.TraceInformation("Setting ChildRelationship({0}) as preferred", lastCrIDWithPref);
+            crsToSetPreferred.Add(lastCrId);
+            TraceSources.Default.TraceInformation("Setting ChildRelationship({0}) as preferred", lastCrId);
 						}
 					}
 				}
 
-			if (setCrPrefAsPref.Count > 0)
+			if (crsToSetPreferred.Count > 0)
 				{
 				using (SQLiteCommand cmd = connection.CreateCommand())
 					{
-					cmd.CommandText = string.Format("UPDATE ChildRelationship SET Preferred = 1 WHERE ID IN ({0})", string.Join(",", setCrPrefAsPref));
+					cmd.CommandText = string.Format("UPDATE ChildRelationship SET Preferred = 1 WHERE ID IN ({0})", string.Join(",", crsToSetPreferred));
 					cmd.ExecuteNonQuery(state.CancellationToken);
 					}
 				}
@@ -1337,10 +1334,10 @@ namespace FTM.Data.DB.SQLite
 								while (reader2.Read())
 									{
                   state.CancellationToken.ThrowIfCancellationRequested();
-									long varId = reader2.GetInt64(0);
+									long id = reader2.GetInt64(0);
 									
-									cmd3.Parameters["@count"].Value = EncodeMediaCount(GetMediaCount(indirectCounts, nextDbObject.Table.LinkTableID, varId), GetMediaCount(directCounts, nextDbObject.Table.LinkTableID, varId));
-									cmd3.Parameters["@id"].Value = varId;
+									cmd3.Parameters["@count"].Value = EncodeMediaCount(GetMediaCount(indirectCounts, nextDbObject.Table.LinkTableID, id), GetMediaCount(directCounts, nextDbObject.Table.LinkTableID, id));
+									cmd3.Parameters["@id"].Value = id;
 									
 									cmd3.ExecuteNonQuery(state.CancellationToken);
 									}
@@ -2199,7 +2196,7 @@ namespace FTM.Data.DB.SQLite
 		  }
 
 
-    private void FixMaxId(SQLiteConnection connection, DbAnalyzerState state, bool _doesSyncTablesExist)
+    private void FixMaxId(SQLiteConnection connection, DbAnalyzerState state, bool doesSyncTablesExist)
       {
       if(state.Cancelling) return;
       state.Pos = 0;
@@ -2219,7 +2216,7 @@ namespace FTM.Data.DB.SQLite
           // 130 and seq 125 give 130, so the next AUTOINCREMENT id is above every id already in
           // use.
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Person', (select max((select case when count(*) > 0 then max(id) else 0 end from Person)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Person)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Person)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Person')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
@@ -2228,7 +2225,7 @@ namespace FTM.Data.DB.SQLite
           // "12_34_56", rtrim strips trailing characters found in "123456" and leaves "12_34_",
           // and removing that leaves "56". With no underscore the whole value is cast.
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Relationship', (select max((select case when count(*) > 0 then max(id) else 0 end from Relationship)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(replace(ftmid, rtrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Relationship)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(replace(ftmid, rtrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Relationship)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Relationship')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
@@ -2239,31 +2236,31 @@ namespace FTM.Data.DB.SQLite
           // underscore is cast whole, because the text to remove is then empty and replace returns
           // it unchanged.
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Fact', (select max((select case when count(*) > 0 then max(id) else 0 end from Fact)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(replace(ftmid, ltrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Fact)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(replace(ftmid, ltrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Fact)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Fact')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
 
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('WebLink', (select max((select case when count(*) > 0 then max(id) else 0 end from WebLink)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_WebLink)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_WebLink)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='WebLink')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
 
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Note', (select max((select case when count(*) > 0 then max(id) else 0 end from Note)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Note)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Note)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Note')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
 
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Repository', (select max((select case when count(*) > 0 then max(id) else 0 end from Repository)" +
-                  (_doesSyncTablesExist?", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Repository)":"") +
+                  (doesSyncTablesExist?", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Repository)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Repository')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
 
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('MasterSource', (select max((select case when count(*) > 0 then max(id) else 0 end from MasterSource)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Source)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Source)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='MasterSource')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
@@ -2271,13 +2268,13 @@ namespace FTM.Data.DB.SQLite
           // Sync_Citation ftmids use the same leading-part extraction as Sync_Fact, so "12_34_56"
           // yields 12.
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('Source', (select max((select case when count(*) > 0 then max(id) else 0 end from Source)" +
-                  (_doesSyncTablesExist?", (select case when count(*) > 0 then max(cast(replace(ftmid, ltrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Citation)":"") +
+                  (doesSyncTablesExist?", (select case when count(*) > 0 then max(cast(replace(ftmid, ltrim(ftmid, replace(ftmid, '_', '' )), '') as integer)) else 0 end from Sync_Citation)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='Source')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos++;
 
           cmd.CommandText = "insert into maxid_temp (name, maxid) values ('MediaFile', (select max((select case when count(*) > 0 then max(id) else 0 end from MediaFile)" +
-                  (_doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Artifact)":"") +
+                  (doesSyncTablesExist? ", (select case when count(*) > 0 then max(cast(ftmid as integer)) else 0 end from Sync_Artifact)":"") +
                   ", (select case when count(*) > 0 then seq else 0 end from SQLITE_SEQUENCE where name='MediaFile')) as maxid));";
           cmd.ExecuteNonQuery(state.CancellationToken);
           state.Pos ++;
@@ -2447,7 +2444,7 @@ namespace FTM.Data.DB.SQLite
 				}
 			}
 
-		private void FixFinalError(SQLiteConnection connection, DbAnalyzerState state, bool ifSyncTableExists)
+		private void FixFinalError(SQLiteConnection connection, DbAnalyzerState state, bool doesSyncTablesExist)
 			{
 			using (SQLiteCommand cmd = connection.CreateCommand())
 				{
@@ -2522,7 +2519,7 @@ namespace FTM.Data.DB.SQLite
         OnProgressChanged(state);
 				}
 
-			if(ifSyncTableExists)
+			if(doesSyncTablesExist)
         {
         state.Pos = 0;
         state.Records = 1;
@@ -2550,9 +2547,9 @@ namespace FTM.Data.DB.SQLite
 		/// Rewrites each Sync_State FtmId that is not stored as a blob from a Guid value. Strings
 		/// that do not parse as a GUID are skipped, and any error ends the pass silently.
 		/// </summary>
-		private void FixInvalidColumnTypes(SQLiteConnection connection, DbAnalyzerState state, bool _doesSyncTablesExist)
+		private void FixInvalidColumnTypes(SQLiteConnection connection, DbAnalyzerState state, bool doesSyncTablesExist)
 			{
-			if(state.Cancelling || !_doesSyncTablesExist)
+			if(state.Cancelling || !doesSyncTablesExist)
         return;
       state.Pos = 0;
       state.Records = 2;
@@ -2580,15 +2577,15 @@ namespace FTM.Data.DB.SQLite
             foreach(var item in invalidGuids)
               {
               Guid newId;
-              var guidProvider = item.guid;
+              var storedId = item.guid;
               
-              if(guidProvider is Guid)
+              if(storedId is Guid)
                 {
-                newId = (Guid)guidProvider;
+                newId = (Guid)storedId;
                 }
               else
                 {
-                if(!Guid.TryParse((guidProvider as string), out newId))
+                if(!Guid.TryParse(storedId as string, out newId))
                   {
                   continue;
                   }
