@@ -97,30 +97,30 @@ namespace FTM.Data.DB.SQLite
                                 while (reader.Read())
                                 {
                                     int id = reader.GetInt32(0);
-                                    string fileName1 = reader.GetString(1);
+                                    string storedFileName = reader.GetString(1);
                                     // Rows with an empty name, a path already starting with "~\", or a
                                     // file not on disk are left unchanged.
-                                    if (string.IsNullOrEmpty(fileName1)) continue;
-                                    if (fileName1.IndexOf("~\\").Equals(0)) continue; // Already relative to the media folder
-                                    if (!File.Exists(fileName1)) continue;
-                                    string newFile = fileName1;
+                                    if (string.IsNullOrEmpty(storedFileName)) continue;
+                                    if (storedFileName.IndexOf("~\\").Equals(0)) continue; // Already relative to the media folder
+                                    if (!File.Exists(storedFileName)) continue;
+                                    string newFile = storedFileName;
                                     // Files already directly in the media folder (compared
                                     // case-insensitively) are not copied; only their stored path is
                                     // rewritten.
-                                    if (string.IsNullOrEmpty(Path.GetDirectoryName(fileName1)) || !Path.GetDirectoryName(fileName1).Equals(targetDir, StringComparison.InvariantCultureIgnoreCase))
+                                    if (string.IsNullOrEmpty(Path.GetDirectoryName(storedFileName)) || !Path.GetDirectoryName(storedFileName).Equals(targetDir, StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        newFile = MediaDirectory + Path.GetFileName(fileName1);
+                                        newFile = MediaDirectory + Path.GetFileName(storedFileName);
                                         // Name clashes get a numbered prefix: a second "photo.jpg"
                                         // becomes "1-photo.jpg", then "2-photo.jpg".
                                         int counter = 0;
                                         while (File.Exists(newFile))
                                         {
-                                            newFile = MediaDirectory + ++counter + "-" + Path.GetFileName(fileName1);
+                                            newFile = MediaDirectory + ++counter + "-" + Path.GetFileName(storedFileName);
                                         }
                                         _movedFileNames.Add(newFile);
                                         // The source is copied, not moved, so the original file stays
                                         // where it was.
-                                        File.Copy(fileName1, newFile);
+                                        File.Copy(storedFileName, newFile);
                                     }
                                     // The stored name becomes relative to the media folder, for
                                     // example "~\photo.jpg".

@@ -41,9 +41,7 @@ namespace FTM.Data.DB.SQLite
                                                 };
 
 
-            SQLiteConnection conn = new SQLiteConnection(csb.ConnectionString);
-
-            return conn;
+            return new SQLiteConnection(csb.ConnectionString);
         }
 
         #region IDataExportProvider
@@ -209,10 +207,10 @@ namespace FTM.Data.DB.SQLite
                                 // Targets with a FileVersion of 20170913 or lower get a backup
                                 // name without the record ID. A null targetFileDesc is treated as
                                 // newer and gets the ID.
-                                long? idToData = targetFileDesc is { FileVersion: <= 20170913 }
+                                long? backupNameId = targetFileDesc is { FileVersion: <= 20170913 }
                                                      ? null
                                                      : id;
-                                string backupFilename = MediaBackuper.ConstructBackupName(mediaFileName, idToData);
+                                string backupFilename = MediaBackuper.ConstructBackupName(mediaFileName, backupNameId);
                                 string normalizedBackupPath = Shared.Utils.CreateUniqueZipEntryPath(Path.Combine(newMediaFolder, MediaBackuper.BackupDirectoryRelativeToMediaDirectory), backupFilePath, backupFilename, mapping.Keys);
                                 // Backups go under the backup subfolder of newMediaFolder and
                                 // carry the same WID as their media file.

@@ -130,7 +130,7 @@ namespace FTM.Data.DB.SQLite
 
         public override IFtmHistoryCommandDescBuilder CreateBuilderForManager<T>()
         {
-            return BuilderFactory.CreateBuilderForManager<T>((IFtmDatabaseNext)this);
+            return BuilderFactory.CreateBuilderForManager<T>(this);
         }
 
         /// <summary>

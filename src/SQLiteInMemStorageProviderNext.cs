@@ -86,7 +86,7 @@ namespace FTM.Data.DB.SQLite
                     // Error code 26 is reported as an invalid file format. Other SQLite errors are
                     // wrapped as unknown, and an exception without a SQLite inner error is
                     // rethrown unchanged.
-                    if (error.ErrorCode == 26)
+                    if (error.ErrorCode == (int)SQLiteErrorCode.NotADb)
                     {
                         throw new FileFormatException(Properties.Resources.DBErrorInvalidFileFormat, ex);
                     }

@@ -169,7 +169,7 @@ namespace FTM.Data.DB.SQLite
         /// </summary>
         private SQLiteConnection CreateConnection(string filename, string password)
         {
-            SQLiteConnectionStringBuilder connectionString =
+            SQLiteConnectionStringBuilder builder =
                         new SQLiteConnectionStringBuilder
                         {
                             DataSource = NextDbUtil.PrepareDataSourceFilePath(filename),
@@ -178,7 +178,7 @@ namespace FTM.Data.DB.SQLite
                             JournalMode = SQLiteJournalModeEnum.Memory,
                             Password = password,
                         };
-            return new SQLiteConnection(connectionString.ConnectionString);
+            return new SQLiteConnection(builder.ConnectionString);
 
         }
 
@@ -235,13 +235,13 @@ namespace FTM.Data.DB.SQLite
         /// </summary>
         private SQLiteConnection CreateLightConnection(string filename, string password)
         {
-            SQLiteConnectionStringBuilder connectionString =
+            SQLiteConnectionStringBuilder builder =
                         new SQLiteConnectionStringBuilder
                         {
                             DataSource = NextDbUtil.PrepareDataSourceFilePath(filename),
                             Password = password
                         };
-            return new SQLiteConnection(connectionString.ConnectionString);
+            return new SQLiteConnection(builder.ConnectionString);
 
         }
 

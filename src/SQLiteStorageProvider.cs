@@ -48,7 +48,7 @@ namespace FTM.Data.DB.SQLite
         /// </summary>
         private SQLiteConnection CreateConnection(string filename, bool foreignkeys = true)
         {
-            SQLiteConnectionStringBuilder connectionString =
+            SQLiteConnectionStringBuilder builder =
                     new SQLiteConnectionStringBuilder
                     {
                         DataSource = NextDbUtil.PrepareDataSourceFilePath(filename),
@@ -60,7 +60,7 @@ namespace FTM.Data.DB.SQLite
                         DateTimeKind = DateTimeKind.Utc,
                         DateTimeFormat = SQLiteDateFormats.UnixEpoch,
                     };
-            return new SQLiteConnection(connectionString.ConnectionString);
+            return new SQLiteConnection(builder.ConnectionString);
         }
 
         private void OpenConnection(DbConnection connection)

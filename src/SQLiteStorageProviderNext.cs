@@ -389,10 +389,10 @@ namespace FTM.Data.DB.SQLite
                 if (null != dbManager)
                 {
                     var settingsProvider = dbManager.GetSettingsProvider();
-                    var syncIDValue = settingsProvider.GetObjectByFilter("Name = ?", "ProjectID");
-                    if (null != syncIDValue)
+                    var projectIdRow = settingsProvider.GetObjectByFilter("Name = ?", "ProjectID");
+                    if (null != projectIdRow)
                     {
-                        IDbSetting setting = new NextDbSetting(syncIDValue, null);
+                        IDbSetting setting = new NextDbSetting(projectIdRow, null);
                         Guid.TryParse(setting.Value, out id);
                     }
 
